@@ -1,0 +1,9 @@
+using System;
+
+namespace rage.ToolLib.Logging
+{
+    public interface ILogWriter : IDisposable
+    {
+        void WriteLine(string text);
+    }
+}

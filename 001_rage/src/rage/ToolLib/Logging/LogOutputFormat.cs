@@ -1,0 +1,8 @@
+namespace rage.ToolLib.Logging
+{
+    public enum LogOutputFormat
+    {
+        Text,
+        Xml
+    }
+}
