@@ -1,0 +1,6 @@
+namespace rage.Compiler
+{
+    public interface IObjectSizeTracker
+    {
+    }
+}
