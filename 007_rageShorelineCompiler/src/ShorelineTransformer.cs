@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
-using rage.ToolLib.CmdLine;
 using rage.ToolLib.Logging;
 using rage.Transform;
 

@@ -6,7 +6,6 @@ using rage.ToolLib;
 using rage.ToolLib.Logging;
 using rage.Generator;
 using rage.Types;
-using AudProjectLib.ProjectSettings;
 
 namespace rage
 {
