@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using rage.ToolLib;
 
 namespace mc.Tests
@@ -56,13 +57,19 @@ namespace mc.Tests
         /// </summary>
         public static void Run(params string[] args)
         {
-            ProcessStartInfo startInfo = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-            startInfo.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "mc.dll"));
+            RunProcess("dotnet", out _, [Path.Combine(AppContext.BaseDirectory, "mc.dll"), .. args]);
+        }
+
+        public static int RunProcess(string fileName, out string output, params string[] args)
+        {
+            ProcessStartInfo startInfo = new ProcessStartInfo(fileName) { RedirectStandardOutput = true, RedirectStandardError = true };
             args.ToList().ForEach(startInfo.ArgumentList.Add);
             using (Process process = Process.Start(startInfo))
             {
-                process.StandardOutput.ReadToEnd();
+                Task<string> error = process.StandardError.ReadToEndAsync();
+                output = process.StandardOutput.ReadToEnd() + error.Result;
                 process.WaitForExit();
+                return process.ExitCode;
             }
         }
 
