@@ -15,7 +15,7 @@ namespace mc
 {
     class Program
     {
-        const string CONFIG_PATH = "config\\";
+        const string CONFIG_PATH = "config/";
         const string COMPILER_NAME = "RAGE Audio Metadata Compiler";
         const string FORMAT_COMPILER_VERSION = "v{0}";
         const string CODE_GENERATION_SUCCEEDED = "Code Generation Successful.";
