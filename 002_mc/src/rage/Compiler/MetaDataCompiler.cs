@@ -223,7 +223,8 @@ namespace rage.Compiler
         }
 
         /// <summary>
-        /// Logs every Warning element as a warning of its object and takes it out of the compile.
+        /// Logs every Warning element as a warning of its object (a Warning outside any object stands
+        /// alone) and takes it out of the compile.
         /// </summary>
         private void LogWarnings(List<DocumentEntry> documents)
         {
@@ -231,7 +232,7 @@ namespace rage.Compiler
             {
                 foreach (XElement warning in element.DescendantsAndSelf(WARNING_ELEMENT_NAME).ToList())
                 {
-                    m_log.Warning("{0}: {1}", GetObjectName(element), warning.Value);
+                    m_log.Warning("{0}", warning == element ? warning.Value : GetObjectName(element) + ": " + warning.Value);
                     warning.Remove();
                 }
             }
