@@ -93,20 +93,16 @@ namespace rage.Compiler
 
             LogWarnings(allDocuments);
 
-            bool result;
-            if (writer == null)
+            if (writer != null)
             {
-                foreach (DocumentEntry document in allDocuments)
-                {
-                    document.Document.Save(document.TransformedXmlPath);
-                }
-                result = true;
+                return WriteBinary(GetObjects(allDocuments), writer, changeListNumber, runtimeMode, nameTableFilePath) && m_log.ErrorCount == errorCount;
             }
-            else
+
+            foreach (DocumentEntry document in allDocuments)
             {
-                result = WriteBinary(GetObjects(allDocuments), writer, changeListNumber, runtimeMode, nameTableFilePath);
+                document.Document.Save(document.TransformedXmlPath);
             }
-            return result && m_log.ErrorCount == errorCount;
+            return m_log.ErrorCount == errorCount;
         }
 
         private static List<XElement> GetObjects(IEnumerable<DocumentEntry> documents)
