@@ -7,10 +7,7 @@ namespace rage.AMPCompiler
     using System.IO;
 
     using rage.ToolLib;
-    using rage.ToolLib.Graph;
-    using rage.MetadataCompiler;
     using rage.ToolLib.Writer;
-    using rage.ToolLib.Extensions;
 
     /// <summary>
     /// Holds the module graph of one synth and runs the compile passes over it; the caller sets the
