@@ -94,6 +94,34 @@ namespace mc.Tests
         }
 
         [Fact]
+        public void SynthCompilesToItsOperationsAndProgram()
+        {
+            Assert.Equal(0, RunExample(out string output, "SYNTHS", "-compilemode", "xml"));
+            Assert.DoesNotContain("Compilation Failed!", output);
+
+            // The envelope as EGSimple and TimedTrigger, the biquad as coefficients and process, the
+            // debug-only filter gone, and the hold, sample, conversion and copy that pins needed.
+            XElement synth = Object(Transformed("Synths/Synths.xml"), "FILTERED_INPUT");
+            Assert.Equal("CompiledSynth", synth.Name);
+            Assert.Equal(new[] { "ENV_GEN_LIN_OS", "READ_INPUT_0", "READ_VARIABLE", "TIMED_TRIGGER_OS", "SAMPLE", "BiquadCoefficients_PeakingEQ", "CONVERT_TO_SIGNAL", "COPY", "BiquadProcess_2Pole", "HOLD" },
+                synth.Element("Operations").Elements().Select(i => i.Elements().First().Name.LocalName));
+            Assert.Equal("3 8 Cutoff", (string)synth.Element("NumBuffers") + " " + (string)synth.Element("NumRegisters") + " " + (string)synth.Element("InputVariables").Element("Instance").Element("Name"));
+            Assert.Equal("0 2 1", string.Join(" ", synth.Element("Outputs").Elements().Select(o => (string)o.Element("BufferId"))));
+            Assert.Equal("10 100 0.5 200", string.Join(" ", synth.Element("Constants").Elements().Select(c => (string)c.Element("Value"))));
+
+            Assert.Equal(0, RunExample(out output, "SYNTHS", "-compilemode", "binary"));
+            Assert.DoesNotContain("Compilation Failed!", output);
+            byte[] bytes = File.ReadAllBytes(ExamplePath + "build_pc/config/synths.dat");
+            // The program ends the data: its header (size 120 past the header, 3 state blocks, a cost
+            // of 1 an instruction), then the words, the end word and the padding.
+            int dataEnd = 16 + BitConverter.ToInt32(bytes, 12);
+            int program = dataEnd - 120 - 12;
+            Assert.Equal(new[] { 120, 3, 10 }, Enumerable.Range(0, 3).Select(i => BitConverter.ToInt32(bytes, program + i * 4)));
+            Assert.Equal(0x71, bytes[program + 12]);
+            Assert.Equal(new byte[] { 0xFF, 0xFF, 0, 0 }, bytes.Skip(dataEnd - 4).Take(4));
+        }
+
+        [Fact]
         public void HelpPrintsTheUsage()
         {
             Assert.Equal(0, Run(out string output, "-help"));
