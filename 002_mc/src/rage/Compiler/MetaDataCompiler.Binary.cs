@@ -20,9 +20,8 @@ namespace rage.Compiler
         /// then the string table; the name table file gets every object's name. The data size and
         /// the lookup table are filled in once the data is written.
         /// </summary>
-        private bool WriteBinary(List<XElement> objects, IWriter writer, uint changeListNumber, rage.Enums.EnumRuntimeMode runtimeMode, string nameTableFilePath)
+        private void WriteBinary(List<XElement> objects, IWriter writer, uint changeListNumber, string nameTableFilePath)
         {
-            int errorCount = m_log.ErrorCount;
             m_compiledObjectLookup.Clear();
 
             writer.Write((uint)m_typeDefinitions.Version);
@@ -81,8 +80,6 @@ namespace rage.Compiler
                     WriteNullTerminated(nameTableWriter, (string)obj.Attribute("name"));
                 }
             }
-
-            return m_log.ErrorCount == errorCount;
         }
 
         /// <summary>

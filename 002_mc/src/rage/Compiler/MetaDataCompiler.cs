@@ -95,12 +95,14 @@ namespace rage.Compiler
 
             if (writer != null)
             {
-                return WriteBinary(GetObjects(allDocuments), writer, changeListNumber, runtimeMode, nameTableFilePath) && m_log.ErrorCount == errorCount;
+                WriteBinary(GetObjects(allDocuments), writer, changeListNumber, nameTableFilePath);
             }
-
-            foreach (DocumentEntry document in allDocuments)
+            else
             {
-                document.Document.Save(document.TransformedXmlPath);
+                foreach (DocumentEntry document in allDocuments)
+                {
+                    document.Document.Save(document.TransformedXmlPath);
+                }
             }
             return m_log.ErrorCount == errorCount;
         }
@@ -190,7 +192,7 @@ namespace rage.Compiler
                         m_log.Error("{0}: {1} rejected the object", GetObjectName(element), plugin.Name);
                         element.Remove();
                     }
-                    else if (result.Result != null && result.Result != element)
+                    else if (result.Result != null)
                     {
                         element.ReplaceWith(result.Result);
                     }

@@ -31,7 +31,7 @@ namespace rage.ToolLib.Logging
 
         protected override void CloseContext()
         {
-            m_current = m_current.Parent ?? m_root;
+            m_current = m_current.Parent;
         }
 
         public override void Dispose()
