@@ -1,9 +1,6 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Text;
-using System.Threading.Tasks;
 using rage.ToolLib;
 
 namespace mc.Tests
@@ -47,30 +44,8 @@ namespace mc.Tests
             File.WriteAllText(m_root + "Objects/Sounds/Sounds.xml", "<Objects>" + objects + "</Objects>");
             string logFile = m_root + "log.txt";
             string[] common = { "-project", "Project.xml", "-workingpath", m_root, "-metadata", "sounds", "-logfile", logFile };
-            Run([.. common, .. args]);
+            ProgramTests.Run(out _, [.. common, .. args]);
             return File.ReadAllText(logFile);
-        }
-
-        /// <summary>
-        /// Runs mc as a new user does, in a process of its own, since mc changes the current
-        /// directory.
-        /// </summary>
-        public static void Run(params string[] args)
-        {
-            RunProcess("dotnet", out _, [Path.Combine(AppContext.BaseDirectory, "mc.dll"), .. args]);
-        }
-
-        public static int RunProcess(string fileName, out string output, params string[] args)
-        {
-            ProcessStartInfo startInfo = new ProcessStartInfo(fileName) { RedirectStandardOutput = true, RedirectStandardError = true };
-            args.ToList().ForEach(startInfo.ArgumentList.Add);
-            using (Process process = Process.Start(startInfo))
-            {
-                Task<string> error = process.StandardError.ReadToEndAsync();
-                output = process.StandardOutput.ReadToEnd() + error.Result;
-                process.WaitForExit();
-                return process.ExitCode;
-            }
         }
 
         /// <summary>

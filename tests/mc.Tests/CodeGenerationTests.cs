@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 
 namespace mc.Tests
@@ -21,13 +22,17 @@ namespace mc.Tests
             try
             {
                 File.WriteAllText(softRoot + "ragetypes.h", RAGE_TYPES);
-                BinaryTests.Run("-project", "ProjectSettings.xml", "-workingpath", examplePath, "-metadata", "SOUNDS,GameObjects,DYNAMICMIXER,SPEECH",
+                ProgramTests.Run(out _, "-project", "ProjectSettings.xml", "-workingpath", examplePath, "-metadata", "SOUNDS,GameObjects,DYNAMICMIXER,SPEECH,SYNTHS",
                     "-platform", "PC", "-codeoutput", "-softroot", Path.GetRelativePath(examplePath, softRoot) + "/");
 
-                foreach (string type in new[] { "sounds", "gameobjects", "dynamicmixer", "speech" })
+                foreach (string type in new[] { "sounds", "gameobjects", "dynamicmixer", "speech", "synths" })
                 {
-                    int exitCode = BinaryTests.RunProcess("g++", out string output, "-fsyntax-only", "-include", softRoot + "ragetypes.h", softRoot + type + "defs.h");
-                    Assert.True(exitCode == 0, output);
+                    using (Process gcc = Process.Start(new ProcessStartInfo("g++", ["-fsyntax-only", "-include", softRoot + "ragetypes.h", softRoot + type + "defs.h"]) { RedirectStandardError = true }))
+                    {
+                        string errors = gcc.StandardError.ReadToEnd();
+                        gcc.WaitForExit();
+                        Assert.True(gcc.ExitCode == 0, errors);
+                    }
                 }
 
                 string sounds = File.ReadAllText(softRoot + "soundsdefs.h");

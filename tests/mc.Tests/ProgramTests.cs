@@ -16,7 +16,7 @@ namespace mc.Tests
         private static readonly string ExamplePath = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../example/"));
         private static readonly string TransformedPath = ExamplePath + "Objects/xml_temp/";
 
-        private static int Run(out string output, params string[] args)
+        internal static int Run(out string output, params string[] args)
         {
             string currentDirectory = Directory.GetCurrentDirectory();
             TextWriter console = Console.Out;
