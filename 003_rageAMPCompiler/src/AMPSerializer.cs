@@ -367,7 +367,7 @@ namespace rage.AMPCompiler
                 // Input and output counts each share a 4-bit field of the packed instruction word.
                 // Larger counts would overwrite neighbouring fields, so they are rejected here
                 // before anything for this instance is written.
-                if (inputCount > 0x10 || outputCount > 0x10)
+                if (inputCount > 0xF || outputCount > 0xF)
                 {
                     throw new InvalidDataException(String.Format("Too many inputs/outputs: {0}/{1}", inputCount, outputCount));
                 }

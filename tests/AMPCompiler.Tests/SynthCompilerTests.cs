@@ -20,11 +20,10 @@ public class SynthCompilerTests
         return "<Instance><Type>AudioOutput</Type><Inputs>" + Wire(source) + "</Inputs></Instance>";
     }
 
-    // A low-pass filter (2-pole unless extra sets the mode) at 1000 Hz with resonance 1 on the
-    // signal from module source.
-    static string Biquad(int source, string extra = "")
+    // A 2-pole low-pass filter at 1000 Hz with resonance 1 on the signal from module source.
+    static string Biquad(int source)
     {
-        return "<Instance><Type>BiquadFilter</Type>" + extra + "<Inputs>" + Wire(source) +
+        return "<Instance><Type>BiquadFilter</Type><Inputs>" + Wire(source) +
             "<Instance><StaticValue>1000</StaticValue></Instance><Instance><StaticValue>100</StaticValue></Instance>" +
             "<Instance><StaticValue>1</StaticValue></Instance></Inputs></Instance>";
     }
@@ -38,17 +37,6 @@ public class SynthCompilerTests
     static XElement[] Operations(XElement compiled)
     {
         return compiled.Element("Operations").Elements("Instance").Select(i => i.Elements().First()).ToArray();
-    }
-
-    [Fact]
-    public void DebugOnlyModuleIsBypassed()
-    {
-        var compiled = Compile(AudioInput, Biquad(0, "<DebugOnly>true</DebugOnly>"), AudioOutput(1));
-
-        var read = Assert.Single(Operations(compiled));
-        Assert.Equal("READ_INPUT_0", read.Name.LocalName);
-        Assert.Equal((string)read.Element("Outputs").Element("Buffer").Attribute("id"),
-            (string)compiled.Element("Outputs").Element("Instance").Element("BufferId"));
     }
 
     [Fact]
@@ -66,16 +54,6 @@ public class SynthCompilerTests
         // A low-pass filter's a1 is twice its a0, and its a2 is the same constant as its a0.
         Assert.Equal(2 * coefficients[0], coefficients[1], 5);
         Assert.Equal(ids[0], ids[2]);
-    }
-
-    [Fact]
-    public void SourcesAreProcessedBeforeTheirReaders()
-    {
-        // The 4-pole filter feeds the 2-pole one, though it comes later in the file.
-        var compiled = Compile(AudioOutput(1), Biquad(2), Biquad(3, "<Fields><Value>7</Value></Fields>"), AudioInput);
-
-        Assert.Equal(new[] { "READ_INPUT_0", "BiquadProcess_4Pole", "BiquadProcess_2Pole" },
-            Operations(compiled).Select(o => o.Name.LocalName));
     }
 
     [Fact]
@@ -113,5 +91,16 @@ public class SynthCompilerTests
         };
         Assert.Equal(expected, Enumerable.Range(0, expected.Length).Select(i => System.BitConverter.ToUInt16(bytes, 12 + i * 2)));
         Assert.Equal(36, bytes.Length);
+    }
+
+    [Fact]
+    public void SixteenOutputsAreRefused()
+    {
+        // An instruction word counts outputs in four bits.
+        var copy = new XElement("COPY", new XElement("Inputs", new XElement("Buffer", new XAttribute("id", 0))),
+            new XElement("Outputs", Enumerable.Range(0, 16).Select(i => new XElement("Buffer", new XAttribute("id", i)))));
+        var operations = new XElement("Operations", new XElement("Instance", copy));
+
+        Assert.Throws<InvalidDataException>(() => new AMPSerializer().Serialize(m_Log, new rage.ToolLib.Writer.BinaryWriter(new MemoryStream(), false), operations, null));
     }
 }

@@ -10,8 +10,6 @@ namespace rage.AMPCompiler
     {
         public AudioInput(XElement element) : base(element) { }
 
-        public AudioInput() : base() { }
-
         public override int NumInputs { get { return 1; } }
         public override int NumOutputs { get { return 1; } }
         public override int NumFields { get { return 0; } }

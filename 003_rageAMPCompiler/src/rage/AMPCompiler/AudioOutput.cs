@@ -10,8 +10,6 @@ namespace rage.AMPCompiler
     {
         public AudioOutput(XElement element) : base(element) { }
 
-        public AudioOutput() : base() { }
-
         public override int NumInputs { get { return 1; } }
         public override int NumOutputs { get { return 0; } }
         public override int NumFields { get { return 0; } }

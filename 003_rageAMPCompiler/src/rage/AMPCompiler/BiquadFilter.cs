@@ -30,8 +30,6 @@ namespace rage.AMPCompiler
 
         public BiquadFilter(XElement element) : base(element) { }
 
-        public BiquadFilter() : base() { }
-
         public override int NumInputs { get { return 4; } }
         public override int NumOutputs { get { return 1; } }
         public override int NumFields { get { return 1; } }

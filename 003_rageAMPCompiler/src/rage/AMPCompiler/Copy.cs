@@ -7,7 +7,7 @@ namespace rage.AMPCompiler
     class Copy : InsertedModule
     {
         // As many as an instruction word can count.
-        public override int NumOutputs { get { return 16; } }
+        public override int NumOutputs { get { return 15; } }
 
         public override bool ShouldSerializeOutput(int index)
         {

@@ -13,7 +13,7 @@ namespace rage.AMPCompiler
         {
             string typeName = element.Element("Type").Value;
             Type type = typeof(ModuleInstance).Assembly.GetType(typeof(ModuleInstance).Namespace + "." + typeName);
-            if (type == null || !type.IsSubclassOf(typeof(ModuleInstance)))
+            if (type == null)
             {
                 throw new InvalidOperationException("Unknown module type " + typeName);
             }

@@ -10,8 +10,6 @@ namespace rage.AMPCompiler
     {
         public VariableInput(XElement element) : base(element) { }
 
-        public VariableInput() : base() { }
-
         public int VariableId { get; set; }
 
         public override int NumInputs { get { return 1; } }
