@@ -20,10 +20,11 @@ public class SynthCompilerTests
         return "<Instance><Type>AudioOutput</Type><Inputs>" + Wire(source) + "</Inputs></Instance>";
     }
 
-    // A 2-pole low-pass filter at 1000 Hz with resonance 1 on the signal from module source.
-    static string Biquad(int source)
+    // A low-pass filter (2-pole unless extra sets the mode) at 1000 Hz with resonance 1 on the
+    // signal from module source.
+    static string Biquad(int source, string extra = "")
     {
-        return "<Instance><Type>BiquadFilter</Type><Inputs>" + Wire(source) +
+        return "<Instance><Type>BiquadFilter</Type>" + extra + "<Inputs>" + Wire(source) +
             "<Instance><StaticValue>1000</StaticValue></Instance><Instance><StaticValue>100</StaticValue></Instance>" +
             "<Instance><StaticValue>1</StaticValue></Instance></Inputs></Instance>";
     }
@@ -37,6 +38,17 @@ public class SynthCompilerTests
     static XElement[] Operations(XElement compiled)
     {
         return compiled.Element("Operations").Elements("Instance").Select(i => i.Elements().First()).ToArray();
+    }
+
+    [Fact]
+    public void DebugOnlyModuleIsBypassed()
+    {
+        var compiled = Compile(AudioInput, Biquad(0, "<DebugOnly>true</DebugOnly>"), AudioOutput(1));
+
+        var read = Assert.Single(Operations(compiled));
+        Assert.Equal("READ_INPUT_0", read.Name.LocalName);
+        Assert.Equal((string)read.Element("Outputs").Element("Buffer").Attribute("id"),
+            (string)compiled.Element("Outputs").Element("Instance").Element("BufferId"));
     }
 
     [Fact]
@@ -54,6 +66,16 @@ public class SynthCompilerTests
         // A low-pass filter's a1 is twice its a0, and its a2 is the same constant as its a0.
         Assert.Equal(2 * coefficients[0], coefficients[1], 5);
         Assert.Equal(ids[0], ids[2]);
+    }
+
+    [Fact]
+    public void SourcesAreProcessedBeforeTheirReaders()
+    {
+        // The 4-pole filter feeds the 2-pole one, though it comes later in the file.
+        var compiled = Compile(AudioOutput(1), Biquad(2), Biquad(3, "<Fields><Value>7</Value></Fields>"), AudioInput);
+
+        Assert.Equal(new[] { "READ_INPUT_0", "BiquadProcess_4Pole", "BiquadProcess_2Pole" },
+            Operations(compiled).Select(o => o.Name.LocalName));
     }
 
     [Fact]
