@@ -32,8 +32,7 @@ namespace rage
                 // A DoorAudioSettings element with no name attribute makes Attribute return null
                 // and this line throws, ending the whole run.
                 String doorAudioSettingsName = settings.Attribute("name").Value;
-                // A name that is exactly "D_" passes and gives an empty door name; the length
-                // check only matters after StartsWith succeeds.
+                // A name that is exactly "D_" fails the length check, so no door name is empty.
                 if (doorAudioSettingsName.StartsWith("D_") && doorAudioSettingsName.Length >= 3) /* Confirm this is a valid generated door settings name, eg "D_HDB_Dr3_x03y09" */
                 {
                     // Remove the D_ prefix to get the doorName which will be used to reference the sound settings in data

@@ -79,14 +79,14 @@ namespace rage.ShorelineCompiler
 
                     #endregion
 
-                    // No early exit, so each index ends up as the last vertex in its quad; a quad
-                    // with no vertex keeps its old value.
+                    // The first quad keeps its first vertex, each other quad its last; a quad with
+                    // no vertex keeps its old value.
                     for (int i = 0; i < vertices.Count(); i++)
                     {
                         Vector3 v = new Vector3(vertices[i].GetX(), vertices[i].GetY(), 0);
 
                         // check through all quads in order
-                        if (firstQuad.ContainsPointFlat(v) && SecondQuadIndex.Value == "-1")
+                        if (firstQuad.ContainsPointFlat(v) && FirstQuadIndex.Value == "-1")
                         {
                             element.Element("FirstQuadIndex").SetValue(i);
                             continue;

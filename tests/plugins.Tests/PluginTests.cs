@@ -57,8 +57,8 @@ namespace plugins.Tests
         [Fact]
         public void ShorelineTransformerFindsAPointInEachQuad()
         {
-            XElement result = Transform(new ShorelineTransformer(), "<ShoreLinePoolAudioSettings name=\"pool\"><ShoreLinePoints><Instance><X>1</X><Y>1</Y></Instance><Instance><X>9</X><Y>1</Y><Z>4</Z></Instance><Instance><X>9</X><Y>19</Y></Instance><Instance><X>1</X><Y>19</Y></Instance></ShoreLinePoints><FirstQuadIndex>-1</FirstQuadIndex><SecondQuadIndex>-1</SecondQuadIndex><ThirdQuadIndex>-1</ThirdQuadIndex><FourthQuadIndex>-1</FourthQuadIndex></ShoreLinePoolAudioSettings>");
-            Assert.Equal("0 1 2 3", string.Join(" ", result.Elements().Skip(1).Select(index => index.Value)));
+            XElement result = Transform(new ShorelineTransformer(), "<ShoreLinePoolAudioSettings name=\"pool\"><ShoreLinePoints><Instance><X>9</X><Y>1</Y><Z>4</Z></Instance><Instance><X>1</X><Y>1</Y></Instance><Instance><X>9</X><Y>19</Y></Instance><Instance><X>1</X><Y>19</Y></Instance></ShoreLinePoints><FirstQuadIndex>-1</FirstQuadIndex><SecondQuadIndex>-1</SecondQuadIndex><ThirdQuadIndex>-1</ThirdQuadIndex><FourthQuadIndex>-1</FourthQuadIndex></ShoreLinePoolAudioSettings>");
+            Assert.Equal("1 0 2 3", string.Join(" ", result.Elements().Skip(1).Select(index => index.Value)));
         }
 
         [Fact]
@@ -87,9 +87,9 @@ namespace plugins.Tests
         {
             string folder = Folder();
             string dump = folder + "Dump.xml";
-            XDocument output = Generate(new SpeechGenerator(), Log(), "<RawContent><Pack name=\"P\"><Bank name=\"B\"><Tag name=\"voice\" value=\"V\"/><Tag name=\"pain\" value=\"PAIN_X\"/><Wave name=\"CTX_1.wav\"><Tag name=\"variationData\" value=\"3\"/></Wave><Wave name=\"CTX_2.wav\"/><Wave name=\"SKIP.wav\"/></Bank></Pack></RawContent>", Write(folder, "Speech.xsl", Xsl), dump);
+            XDocument output = Generate(new SpeechGenerator(), Log(), "<RawContent><Pack name=\"P\"><Tag name=\"variationData\" value=\"9\"/><Bank name=\"B\"><Tag name=\"voice\" value=\"V\"/><Tag name=\"variationData\" value=\"4\"/><Wave name=\"CTX_1.wav\"><Tag name=\"variationData\" value=\"3\"/></Wave><Wave name=\"CTX_2.wav\"/><Wave name=\"SKIP.wav\"/></Bank><Bank name=\"C\"><Tag name=\"voice\" value=\"V\"/><Tag name=\"pain\" value=\"PAIN_X\"/></Bank></Pack></RawContent>", Write(folder, "Speech.xsl", Xsl), dump);
             string context = $"{Key("V") ^ Key("CTX"):X}";
-            Assert.Equal("<Objects><VariationGroupInfoData name=\"V_CTX_0\"><VariationData><val>3</val></VariationData></VariationGroupInfoData>"
+            Assert.Equal("<Objects><VariationGroupInfoData name=\"V_CTX_0\"><VariationData><val>3</val></VariationData><VariationData><val>4</val></VariationData></VariationGroupInfoData>"
                 + $"<VoiceContextInfo name=\"{context}\"><Description>V - CTX</Description><numVariations>2</numVariations><bankNameTableIndex>0</bankNameTableIndex></VoiceContextInfo>"
                 + $"<VoiceContextInfoVarGroupData name=\"{context}_VD\"><ref>V_CTX_0</ref></VoiceContextInfoVarGroupData>"
                 + $"<Voice name=\"V\"><painType>{Key("PAIN_X") & 0xff}</painType></Voice><BankNameTable name=\"0\"><bankName>P\\B</bankName></BankNameTable></Objects>", Flat(output.Root));

@@ -252,10 +252,11 @@ namespace audSpeechBuilder
                             if (speechEntry.PainHash == 0)
                             {
                                 speechEntry.PainHash = (byte)(GenerateHash(painType) & 0xff);
+                                speechEntry.PainType = painType;
                             }
                             else if ((byte)(GenerateHash(painType) & 0xff) != speechEntry.PainHash)
                             {
-                                log.Error("Mismatched pain tags for voice {0}", voiceTag.Value);
+                                log.Error("Mismatched pain tags for voice {0}", voiceName);
                                 throw new System.Exception("Mismatched pain tags for voice.");
                             }
                         }
@@ -268,15 +269,15 @@ namespace audSpeechBuilder
                 }
                 else if(packNode==null && bankNode == null)
                 {
-                    log.Warning("Ignoring voice tag pack and bank is null {0}", voiceTag.Value);
+                    log.Warning("Ignoring voice tag pack and bank is null {0}", voiceTag.Attribute("value").Value);
                 }
                 else if(packNode==null)
                 {
-                    log.Warning("Ignoring voice tag pack is null {0}", voiceTag.Value);
+                    log.Warning("Ignoring voice tag pack is null {0}", voiceTag.Attribute("value").Value);
                 }
                 else if(bankNode == null)
                 {
-                    log.Warning("Ignoring voice tag bank is null {0} {1}", voiceTag.Value, packNode.FirstAttribute.Value);
+                    log.Warning("Ignoring voice tag bank is null {0} {1}", voiceTag.Attribute("value").Value, packNode.FirstAttribute.Value);
                 }
             }
         }
@@ -328,8 +329,7 @@ namespace audSpeechBuilder
 
                         rage.ToolLib.Hash hash = new rage.ToolLib.Hash();
                         hash.Value = bankName;
-                        // The string table's index is stored as the bank index, which may differ
-                        // from the position in m_bankLooupTable used by SerializeBankLookupData.
+                        // The string table's index is stored as the bank index: its place in m_bankLooupTable.
                         m_stringTable.Add(hash);
                         int index1 = m_stringTable.IndexOf(bankName);
                         speechContext.BankNameIndex = (uint)index1;
@@ -380,8 +380,6 @@ namespace audSpeechBuilder
             //Recurse upwards if we didn't find the tag
             if (tag == null)
             {
-                // Goes through all ancestors with no early exit, so the outermost bank or pack tag
-                // wins over a nearer one.
                 foreach (var element in node.Ancestors())
                 {
                     foreach (var el in element.Elements("Tag"))
@@ -392,6 +390,7 @@ namespace audSpeechBuilder
                             break;
                         }
                     }
+                    if (tag != null) break;
                 }
             }
 
@@ -499,9 +498,7 @@ namespace audSpeechBuilder
                     {
                         //Do a general varGroupData which is the concatenation of every varGroupData in this unique voice context (which is pan of the varGroup hash)
                         int counter = 0;
-                        // The same context name from several banks gives several contexts with
-                        // equal hashes; each one gets its own numbered group, and GroupUsed makes
-                        // sure each is emitted only once.
+                        // AddVoiceContext keeps one context a hash in a voice, so this finds only the outer one.
                         foreach (var ctx in voice.Contexts)
                         {
                             if (context.NameHash == ctx.NameHash && !ctx.GroupUsed)
@@ -609,9 +606,7 @@ namespace audSpeechBuilder
                                         "VoiceContextInfoVarGroupData",
                                         new XAttribute("name", varGroupDataName));
 
-                        // Only the first unused context with this hash is consumed, so each extra
-                        // bank with the same context produces its own VoiceContextInfo on a later
-                        // outer iteration.
+                        // AddVoiceContext keeps one context a hash in a voice, so this finds only the outer one.
                         foreach (var c in voice.Contexts)
                         {
                             if (context.NameHash == c.NameHash && !c.Used)
