@@ -13,9 +13,9 @@ namespace rage.ToolLib.Logging
             m_contexts.Push(new KeyValuePair<ContextType, string>(type, name));
         }
 
-        public KeyValuePair<ContextType, string> Pop()
+        public void Pop()
         {
-            return m_contexts.Pop();
+            m_contexts.Pop();
         }
     }
 }
