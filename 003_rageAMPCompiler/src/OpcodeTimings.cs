@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 
 namespace rage.AMPCompiler
@@ -13,16 +14,15 @@ namespace rage.AMPCompiler
             OpcodeTimes = new Dictionary<string, float>();
 
             // The first line is treated as a header; each later row needs at least four
-            // comma-separated fields, and the time is read from the fourth. The reader is never
-            // closed.
-            StreamReader sr = new StreamReader(csvPath);
+            // comma-separated fields, and the time is read from the fourth.
+            using StreamReader sr = new StreamReader(csvPath);
             sr.ReadLine();
             while (!sr.EndOfStream)
             {
                 string line = sr.ReadLine();
                 string[] values = line.Split(',');
-                // Add throws on a repeated opcode name, and float.Parse uses the current culture.
-                OpcodeTimes.Add(values[0], float.Parse(values[3]));
+                // Add throws on a repeated opcode name; times are written with a dot, whatever the culture.
+                OpcodeTimes.Add(values[0], float.Parse(values[3], CultureInfo.InvariantCulture));
             }
         }
 

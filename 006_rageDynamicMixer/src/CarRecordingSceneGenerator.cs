@@ -187,7 +187,7 @@ namespace rage.DynamicMixer
                 }
                 
                 // Check for persisted scene entries
-                foreach (var persistentSceneElem in carRecordingElem.Elements("PersistentMixerScenes"))
+                foreach (var persistentSceneElem in Items(carRecordingElem.Elements("PersistentMixerScenes")))
                 {
                     XElement sceneElem = persistentSceneElem.Element("Scene");
                     if (sceneElem != null)
@@ -205,7 +205,16 @@ namespace rage.DynamicMixer
                 }
             }
 
-            return newElems;
+            // A recording's scenes all share its one mix group, "<recording>_MG", so each name is kept once.
+            return newElems.GroupBy(newElem => newElem.Attribute("name").Value).Select(group => group.First()).ToList();
+        }
+
+        /// <summary>
+        /// The items of a repeated field: the Instance children of each of its elements, or the element itself where it has none.
+        /// </summary>
+        private static IEnumerable<XElement> Items(IEnumerable<XElement> fieldElems)
+        {
+            return fieldElems.SelectMany(fieldElem => fieldElem.Elements("Instance").DefaultIfEmpty(fieldElem));
         }
 
         /// <summary>
@@ -235,7 +244,7 @@ namespace rage.DynamicMixer
             newElems.Add(clonedSceneElement);
 
             // Modify the car recording's scene's mix group (if it has one)
-            foreach (var patchGroupElem in clonedSceneElement.Elements("PatchGroup"))
+            foreach (var patchGroupElem in Items(clonedSceneElement.Elements("PatchGroup")))
             {
                 XElement mixGroupNameElem = patchGroupElem.Element("MixGroup");
                 if (mixGroupNameElem != null)
@@ -251,8 +260,7 @@ namespace rage.DynamicMixer
                     // Change the scene's mix group's name to car recording name + mix group name
                     XElement clonedMixGroupElement = new XElement(mixGroupElement);
                     // Every mix group cloned for a recording gets the same name, "<recording>_MG",
-                    // whatever its source. If a scene uses several mix groups, or a recording uses
-                    // several scenes, the result is duplicate MixGroup names.
+                    // whatever its source; GenerateCarRecordingScenes keeps the first of them.
                     clonedMixGroupElement.SetAttributeValue("name", carRecordingName + "_MG");
                     newElems.Add(clonedMixGroupElement);
 

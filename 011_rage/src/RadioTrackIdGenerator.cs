@@ -69,12 +69,6 @@ namespace rage
             {
                 if(marker.Value.StartsWith("TRACKID:"))
                 {
-                    TextMarker textId = new TextMarker();
-                    textId.position = uint.Parse(marker.Attribute("timeMs").Value);
-                    // Same parse rule as for beats, but there is no length check here, so
-                    // "TRACKID:" with nothing after it throws a FormatException.
-                    textId.trackId = uint.Parse(marker.Value.Split(':')[1]);
-
                     // First() throws if the marker has no Bank or Pack ancestor, and
                     // Attribute("name").Value throws a NullReferenceException if that ancestor has
                     // no name attribute.
@@ -86,6 +80,19 @@ namespace rage
                     // "TRACK1" give the key "RADIO_TRACK1", which also becomes the folder
                     // attribute.
                     string RadioTrackTextIdObjName = packName + "_" + bankName;
+
+                    // "TRACKID:" is eight characters: as for beats, a marker with nothing after the
+                    // colon becomes a Warning element in the output instead of an entry.
+                    if(marker.Value.Length <= 8)
+                    {
+                        objsElem.Add(new XElement("Warning", string.Format("Invalid track id marker: {0} ({1})", RadioTrackTextIdObjName, marker.Value)));
+                        continue;
+                    }
+
+                    TextMarker textId = new TextMarker();
+                    textId.position = uint.Parse(marker.Attribute("timeMs").Value);
+                    // Same parse rule as for beats.
+                    textId.trackId = uint.Parse(marker.Value.Split(':')[1]);
 
                     if(!objMarkers.ContainsKey(RadioTrackTextIdObjName))
                     {

@@ -116,6 +116,19 @@ public class SynthCompilerTests
     }
 
     [Fact]
+    public void SerializerFindsItsSettingInAFolderWithASpace()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "AMPCompiler Tests", Path.GetRandomFileName()) + "/";
+        Directory.CreateDirectory(folder);
+        string assemblyPath = typeof(AMPSerializer).Assembly.Location;
+        File.Copy(assemblyPath, folder + Path.GetFileName(assemblyPath));
+        File.Copy(assemblyPath + ".config", folder + Path.GetFileName(assemblyPath) + ".config");
+        var assembly = new System.Runtime.Loader.AssemblyLoadContext(folder).LoadFromAssemblyPath(folder + Path.GetFileName(assemblyPath));
+
+        Assert.NotNull(System.Activator.CreateInstance(assembly.GetType(typeof(AMPSerializer).FullName)));
+    }
+
+    [Fact]
     public void SixteenOutputsAreRefused()
     {
         // An instruction word counts outputs in four bits.

@@ -24,9 +24,11 @@ namespace plugins.Tests
         public void CarRecordingSceneGeneratorCopiesTheScenesAndMixGroupsOfEachRecording()
         {
             string scripts = Folder();
-            Write(scripts, "car.xml", "<Objects><CarRecordingAudioSettings name=\"car1\"><Event><OneShotScene>Chase</OneShotScene></Event></CarRecordingAudioSettings></Objects>");
-            XDocument output = Generate(new CarRecordingSceneGenerator(), Log(), "<Objects><MixerScene name=\"Chase\"><PatchGroup><Patch>P</Patch><MixGroup>MG</MixGroup></PatchGroup></MixerScene><MixGroup name=\"MG\" /></Objects>", scripts);
-            Assert.Equal("<Objects><MixerScene name=\"car1_Chase\"><PatchGroup><Patch>P</Patch><MixGroup>car1_MG</MixGroup></PatchGroup></MixerScene><MixGroup name=\"car1_MG\" /></Objects>", Flat(output.Root));
+            // A persistent scene and a patch group as Instance children; both scenes use the recording's one mix group.
+            Write(scripts, "car.xml", "<Objects><CarRecordingAudioSettings name=\"car1\"><Event><OneShotScene>Chase</OneShotScene></Event><PersistentMixerScenes><Instance><Scene>Radio</Scene></Instance></PersistentMixerScenes></CarRecordingAudioSettings></Objects>");
+            XDocument output = Generate(new CarRecordingSceneGenerator(), Log(), "<Objects><MixerScene name=\"Chase\"><PatchGroup><Patch>P</Patch><MixGroup>MG</MixGroup></PatchGroup></MixerScene><MixerScene name=\"Radio\"><PatchGroup><Instance><MixGroup>MG</MixGroup></Instance></PatchGroup></MixerScene><MixGroup name=\"MG\" /></Objects>", scripts);
+            Assert.Equal("<Objects><MixerScene name=\"car1_Chase\"><PatchGroup><Patch>P</Patch><MixGroup>car1_MG</MixGroup></PatchGroup></MixerScene><MixGroup name=\"car1_MG\" />"
+                + "<MixerScene name=\"car1_Radio\"><PatchGroup><Instance><MixGroup>car1_MG</MixGroup></Instance></PatchGroup></MixerScene></Objects>", Flat(output.Root));
         }
 
         [Fact]
@@ -99,8 +101,8 @@ namespace plugins.Tests
         [Fact]
         public void RadioTrackIdGeneratorWritesTextIdsAndBeatsUnlessTurnedOff()
         {
-            string input = "<BuiltWaves><Pack name=\"RADIO\"><Bank name=\"T1\"><Wave name=\"W\"><Marker timeMs=\"200\">TRACKID:7</Marker><Marker timeMs=\"100\">TRACKID:5</Marker><Marker timeMs=\"50\">BEAT:1</Marker><Marker timeMs=\"50\">BEAT:1</Marker><Marker timeMs=\"60\">BEAT:</Marker></Wave></Bank></Pack></BuiltWaves>";
-            string textIds = $"<RadioTrackTextIds name=\"RTT_{Key("RADIO_T1"):X8}\" folder=\"RADIO_T1\"><TextId><OffsetMs>100</OffsetMs><TextId>5</TextId></TextId><TextId><OffsetMs>200</OffsetMs><TextId>7</TextId></TextId></RadioTrackTextIds>";
+            string input = "<BuiltWaves><Pack name=\"RADIO\"><Bank name=\"T1\"><Wave name=\"W\"><Marker timeMs=\"200\">TRACKID:7</Marker><Marker timeMs=\"100\">TRACKID:5</Marker><Marker timeMs=\"50\">BEAT:1</Marker><Marker timeMs=\"50\">BEAT:1</Marker><Marker timeMs=\"60\">BEAT:</Marker><Marker timeMs=\"70\">TRACKID:</Marker></Wave></Bank></Pack></BuiltWaves>";
+            string textIds = $"<Warning>Invalid track id marker: RADIO_T1 (TRACKID:)</Warning><RadioTrackTextIds name=\"RTT_{Key("RADIO_T1"):X8}\" folder=\"RADIO_T1\"><TextId><OffsetMs>100</OffsetMs><TextId>5</TextId></TextId><TextId><OffsetMs>200</OffsetMs><TextId>7</TextId></TextId></RadioTrackTextIds>";
             string beats = $"<Warning>Invalid beat marker: RADIO_T1 (BEAT:)</Warning><RadioTrackTextIds name=\"RTB_{Key("RADIO_T1"):X8}\" folder=\"RADIO_T1\"><TextId><OffsetMs>50</OffsetMs><TextId>1</TextId></TextId></RadioTrackTextIds>";
             Assert.Equal("<Objects>" + textIds + beats + "</Objects>", Flat(Generate(new RadioTrackIdGenerator(), Log(), input).Root));
             Assert.Equal("<Objects>" + beats + "</Objects>", Flat(Generate(new RadioTrackIdGenerator(), Log(), input, "notext").Root));
@@ -131,13 +133,17 @@ namespace plugins.Tests
         }
 
         [Fact]
-        public void SpeechGeneratorGivesNullForABadVariationNumberOrMismatchedPainTags()
+        public void SpeechGeneratorRefusesABadVariationNumberMismatchedPainTagsOrAContextSplitAcrossBanks()
         {
             ILog log = Log();
             Assert.Null(Generate(new SpeechGenerator(), log, "<RawContent><Pack name=\"P\"><Bank name=\"B\"><Tag name=\"voice\" value=\"V\"/><Wave name=\"CTX_X.wav\"/></Bank></Pack></RawContent>"));
             Assert.Equal(2, log.ErrorCount);
             Assert.Null(Generate(new SpeechGenerator(), log, "<RawContent><Pack name=\"P\"><Bank name=\"A\"><Tag name=\"voice\" value=\"V\"/><Tag name=\"pain\" value=\"PAIN_A\"/></Bank><Bank name=\"B\"><Tag name=\"voice\" value=\"V\"/><Tag name=\"pain\" value=\"PAIN_B\"/></Bank></Pack></RawContent>"));
             Assert.Equal(4, log.ErrorCount);
+            // Each bank's waves keep their own bank index, and the clash of the two contexts is an error.
+            XDocument split = Generate(new SpeechGenerator(), log, "<RawContent><Pack name=\"P\"><Bank name=\"A\"><Tag name=\"voice\" value=\"V\"/><Wave name=\"CTX_1.wav\"/></Bank><Bank name=\"B\"><Tag name=\"voice\" value=\"V\"/><Wave name=\"CTX_2.wav\"/></Bank></Pack></RawContent>");
+            Assert.Equal(5, log.ErrorCount);
+            Assert.Equal("0 1", string.Join(" ", split.Root.Elements("VoiceContextInfo").Select(info => info.Element("bankNameTableIndex").Value)));
         }
     }
 }

@@ -308,9 +308,9 @@ namespace audSpeechBuilder
                     }
 
                     uint nameHash = GenerateHash(contextName);
-                    // Contexts are matched by hash within one voice only, so the same context name
-                    // in another voice gets its own entry.
-                    var speechContext = contexts.Where(sc => sc.NameHash == nameHash).FirstOrDefault();
+                    // Contexts are matched by hash and bank within one voice only, so the same context
+                    // name in another voice or bank gets its own entry.
+                    var speechContext = contexts.Where(sc => sc.NameHash == nameHash && sc.BankName == bankName).FirstOrDefault();
 
                     if (speechContext == null)
                     {
@@ -498,7 +498,9 @@ namespace audSpeechBuilder
                     {
                         //Do a general varGroupData which is the concatenation of every varGroupData in this unique voice context (which is pan of the varGroup hash)
                         int counter = 0;
-                        // AddVoiceContext keeps one context a hash in a voice, so this finds only the outer one.
+                        // The same context name from several banks gives several contexts with
+                        // equal hashes; each one gets its own numbered group, and GroupUsed makes
+                        // sure each is emitted only once.
                         foreach (var ctx in voice.Contexts)
                         {
                             if (context.NameHash == ctx.NameHash && !ctx.GroupUsed)
@@ -606,7 +608,9 @@ namespace audSpeechBuilder
                                         "VoiceContextInfoVarGroupData",
                                         new XAttribute("name", varGroupDataName));
 
-                        // AddVoiceContext keeps one context a hash in a voice, so this finds only the outer one.
+                        // Only the first unused context with this hash is consumed, so each extra
+                        // bank with the same context produces its own VoiceContextInfo on a later
+                        // outer iteration.
                         foreach (var c in voice.Contexts)
                         {
                             if (context.NameHash == c.NameHash && !c.Used)
@@ -688,9 +692,8 @@ namespace audSpeechBuilder
 
             byte[] bytes = System.Text.Encoding.UTF8.GetBytes(str);
             uint hash = 0;
-            // The loop runs over str.Length, not the byte count, so any multi-byte UTF-8 character
-            // leaves trailing bytes unhashed.
-            for (int i = 0; i < str.Length; ++i)
+            // Every UTF-8 byte is hashed, so a multi-byte character counts all of its bytes.
+            for (int i = 0; i < bytes.Length; ++i)
             {
                 byte c = bytes[i];
 

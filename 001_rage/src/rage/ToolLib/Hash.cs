@@ -19,10 +19,10 @@ namespace rage.ToolLib
                     return 0;
                 }
 
-                // As SpeechBuilder.GenerateHash: one UTF-8 byte a character of the text.
+                // As SpeechBuilder.GenerateHash: every UTF-8 byte of the text.
                 byte[] bytes = Encoding.UTF8.GetBytes(Value);
                 uint key = 0;
-                for (int i = 0; i < Value.Length; ++i)
+                for (int i = 0; i < bytes.Length; ++i)
                 {
                     byte c = bytes[i];
                     if (c >= 'A' && c <= 'Z')
