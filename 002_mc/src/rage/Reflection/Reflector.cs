@@ -18,6 +18,7 @@ namespace rage.Reflection
         private const string DLL_SEARCH_PATTERN = "*.dll";
 
         private readonly List<Type> m_types = new List<Type>();
+        private readonly Dictionary<string, ISerializer> m_serializers = new Dictionary<string, ISerializer>();
 
         public Reflector(ILog log, string[] jitPaths)
         {
@@ -46,9 +47,19 @@ namespace rage.Reflection
             return Create<IGenerator>(t => t.FullName == className || t.Name == className);
         }
 
+        /// <summary>
+        /// One serializer a type name for the whole run, as every field of that type is written
+        /// alike; creating one may read its settings from disk.
+        /// </summary>
         public ISerializer FindSerializer(string typeName)
         {
-            return Create<ISerializer>(t => t.GetCustomAttributes<CanSerializeAttribute>(true).Any(a => a.Type.Name == typeName));
+            ISerializer serializer;
+            if (!m_serializers.TryGetValue(typeName, out serializer))
+            {
+                serializer = Create<ISerializer>(t => t.GetCustomAttributes<CanSerializeAttribute>(true).Any(a => a.Type.Name == typeName));
+                m_serializers.Add(typeName, serializer);
+            }
+            return serializer;
         }
 
         /// <summary>
