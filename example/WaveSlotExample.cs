@@ -1,4 +1,4 @@
-#:project ../001_rage/rage.csproj
+#:project ../rage/rage.csproj
 // Builds the slots of the example's wave slot settings against its built waves file and prints
 // both serialized forms. Run from the repository root: dotnet run example/WaveSlotExample.cs
 using System;
