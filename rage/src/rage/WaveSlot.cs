@@ -224,7 +224,7 @@ namespace rage
             {
                 case LoadType.STREAM:
                     // We need to determine the size of the block first
-                    uint currentMaxMetaDataSize1 = 0;
+                    uint maxStreamMetadataSize = 0;
                     int streamingBlockSize = 0;
                     // Find the largest block size across all the banks. We need to do this before working out the buffer requirement.
                     foreach (Bank bank in banks)
@@ -248,9 +248,9 @@ namespace rage
                             largestEntrySize = extraSize;
                         }
 
-                        if (bank.MetadataSize > currentMaxMetaDataSize1)
+                        if (bank.MetadataSize > maxStreamMetadataSize)
                         {
-                            currentMaxMetaDataSize1 = bank.MetadataSize;
+                            maxStreamMetadataSize = bank.MetadataSize;
                         }
 
                         m_totalSize += extraSize;
@@ -263,12 +263,12 @@ namespace rage
                         this.Elements.Add(entryPath);
                     }
                     this.Size = largestEntrySize;
-                    this.MaxMetadataSize = currentMaxMetaDataSize1;
+                    this.MaxMetadataSize = maxStreamMetadataSize;
                     break;
                 case LoadType.BANK:
 
                     int maxBankSize = 0;
-                    uint currentMaxMetaDataSize0 = 0;
+                    uint maxBankMetadataSize = 0;
 
                     foreach (Bank bank in banks)
                     {
@@ -287,9 +287,9 @@ namespace rage
                             largestEntrySize = combinedBankSize;
                         }
 
-                        if (bank.MetadataSize > currentMaxMetaDataSize0)
+                        if (bank.MetadataSize > maxBankMetadataSize)
                         {
-                            currentMaxMetaDataSize0 = bank.MetadataSize;
+                            maxBankMetadataSize = bank.MetadataSize;
                         }
                         
                         m_totalSize += combinedBankSize;
@@ -306,7 +306,7 @@ namespace rage
                     // reported apart as MaxHeaderSize, while LargestElement and the sorted entries
                     // still count BuiltSize plus HeaderSize.
                     this.Size = maxBankSize;
-                    this.MaxMetadataSize = currentMaxMetaDataSize0;
+                    this.MaxMetadataSize = maxBankMetadataSize;
                     break;
                 case LoadType.WAVE:
 
