@@ -256,11 +256,11 @@ namespace rage
                         m_totalSize += extraSize;
                         m_numElements++;
 
-                        WaveSlotEntry entryPath = new WaveSlotEntry();
-                        entryPath.Path = bank.Name;
-                        entryPath.FullSize = extraSize;
+                        WaveSlotEntry entry = new WaveSlotEntry();
+                        entry.Path = bank.Name;
+                        entry.FullSize = extraSize;
 
-                        this.Elements.Add(entryPath);
+                        this.Elements.Add(entry);
                     }
                     this.Size = largestEntrySize;
                     this.MaxMetadataSize = maxStreamMetadataSize;
@@ -295,11 +295,11 @@ namespace rage
                         m_totalSize += combinedBankSize;
                         m_numElements++;
 
-                        WaveSlotEntry entryPath = new WaveSlotEntry();
-                        entryPath.Path = recursiveBankPath;
-                        entryPath.FullSize = combinedBankSize;
+                        WaveSlotEntry entry = new WaveSlotEntry();
+                        entry.Path = recursiveBankPath;
+                        entry.FullSize = combinedBankSize;
 
-                        this.Elements.Add(entryPath);
+                        this.Elements.Add(entry);
                     }
 
                     // BANK mode sizes the slot by the largest BuiltSize alone; header space is
@@ -344,13 +344,13 @@ namespace rage
                             m_totalSize += wave.Size;
                             m_numElements++;
 
-                            WaveSlotEntry entryPath = new WaveSlotEntry();
-                            entryPath.Path = recursiveWavePath;
-                            entryPath.FullSize = size;
-                            entryPath.WaveSize = wave.Size;
-                            entryPath.HeaderSize = bank.HeaderSize;
+                            WaveSlotEntry entry = new WaveSlotEntry();
+                            entry.Path = recursiveWavePath;
+                            entry.FullSize = size;
+                            entry.WaveSize = wave.Size;
+                            entry.HeaderSize = bank.HeaderSize;
 
-                            this.Elements.Add(entryPath);
+                            this.Elements.Add(entry);
                         }
                     }
 
