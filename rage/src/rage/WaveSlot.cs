@@ -224,7 +224,7 @@ namespace rage
             {
                 case LoadType.STREAM:
                     // We need to determine the size of the block first
-                    uint currentMaxMetaDataSize1 = 0;
+                    uint maxStreamMetadataSize = 0;
                     int streamingBlockSize = 0;
                     // Find the largest block size across all the banks. We need to do this before working out the buffer requirement.
                     foreach (Bank bank in banks)
@@ -248,27 +248,27 @@ namespace rage
                             largestEntrySize = extraSize;
                         }
 
-                        if (bank.MetadataSize > currentMaxMetaDataSize1)
+                        if (bank.MetadataSize > maxStreamMetadataSize)
                         {
-                            currentMaxMetaDataSize1 = bank.MetadataSize;
+                            maxStreamMetadataSize = bank.MetadataSize;
                         }
 
                         m_totalSize += extraSize;
                         m_numElements++;
 
-                        WaveSlotEntry entryPath = new WaveSlotEntry();
-                        entryPath.Path = bank.Name;
-                        entryPath.FullSize = extraSize;
+                        WaveSlotEntry entry = new WaveSlotEntry();
+                        entry.Path = bank.Name;
+                        entry.FullSize = extraSize;
 
-                        this.Elements.Add(entryPath);
+                        this.Elements.Add(entry);
                     }
                     this.Size = largestEntrySize;
-                    this.MaxMetadataSize = currentMaxMetaDataSize1;
+                    this.MaxMetadataSize = maxStreamMetadataSize;
                     break;
                 case LoadType.BANK:
 
                     int maxBankSize = 0;
-                    uint currentMaxMetaDataSize0 = 0;
+                    uint maxBankMetadataSize = 0;
 
                     foreach (Bank bank in banks)
                     {
@@ -287,26 +287,26 @@ namespace rage
                             largestEntrySize = combinedBankSize;
                         }
 
-                        if (bank.MetadataSize > currentMaxMetaDataSize0)
+                        if (bank.MetadataSize > maxBankMetadataSize)
                         {
-                            currentMaxMetaDataSize0 = bank.MetadataSize;
+                            maxBankMetadataSize = bank.MetadataSize;
                         }
                         
                         m_totalSize += combinedBankSize;
                         m_numElements++;
 
-                        WaveSlotEntry entryPath = new WaveSlotEntry();
-                        entryPath.Path = recursiveBankPath;
-                        entryPath.FullSize = combinedBankSize;
+                        WaveSlotEntry entry = new WaveSlotEntry();
+                        entry.Path = recursiveBankPath;
+                        entry.FullSize = combinedBankSize;
 
-                        this.Elements.Add(entryPath);
+                        this.Elements.Add(entry);
                     }
 
                     // BANK mode sizes the slot by the largest BuiltSize alone; header space is
                     // reported apart as MaxHeaderSize, while LargestElement and the sorted entries
                     // still count BuiltSize plus HeaderSize.
                     this.Size = maxBankSize;
-                    this.MaxMetadataSize = currentMaxMetaDataSize0;
+                    this.MaxMetadataSize = maxBankMetadataSize;
                     break;
                 case LoadType.WAVE:
 
@@ -344,13 +344,13 @@ namespace rage
                             m_totalSize += wave.Size;
                             m_numElements++;
 
-                            WaveSlotEntry entryPath = new WaveSlotEntry();
-                            entryPath.Path = recursiveWavePath;
-                            entryPath.FullSize = size;
-                            entryPath.WaveSize = wave.Size;
-                            entryPath.HeaderSize = bank.HeaderSize;
+                            WaveSlotEntry entry = new WaveSlotEntry();
+                            entry.Path = recursiveWavePath;
+                            entry.FullSize = size;
+                            entry.WaveSize = wave.Size;
+                            entry.HeaderSize = bank.HeaderSize;
 
-                            this.Elements.Add(entryPath);
+                            this.Elements.Add(entry);
                         }
                     }
 
