@@ -56,7 +56,7 @@ namespace audSpeechBuilder
         private uint m_totalNumberOfContexts = 0;
         private uint m_totalNumberVariationElements = 0;
         private readonly IStringTable m_stringTable = new StringTable();
-        private readonly List<string> m_bankLooupTable = new List<string>();
+        private readonly List<string> m_bankLookupTable = new List<string>();
         private readonly Dictionary<string, uint> m_voiceLookup = new Dictionary<string, uint>();
 
         public string XSLFile { get; private set; }
@@ -329,14 +329,14 @@ namespace audSpeechBuilder
 
                         rage.ToolLib.Hash hash = new rage.ToolLib.Hash();
                         hash.Value = bankName;
-                        // The string table's index is stored as the bank index: its place in m_bankLooupTable.
+                        // The string table's index is stored as the bank index: its place in m_bankLookupTable.
                         m_stringTable.Add(hash);
                         int index1 = m_stringTable.IndexOf(bankName);
                         speechContext.BankNameIndex = (uint)index1;
                         speechContext.BankName = bankName;
-                        if (!m_bankLooupTable.Contains(bankName))
+                        if (!m_bankLookupTable.Contains(bankName))
                         {
-                            m_bankLooupTable.Add(bankName);
+                            m_bankLookupTable.Add(bankName);
                         }
 
                         contexts.Add(speechContext);
@@ -433,14 +433,14 @@ namespace audSpeechBuilder
 
         private void SerializeBankLookupData(XElement parentElement)
         {
-            foreach (var entry in m_bankLooupTable)
+            foreach (var entry in m_bankLookupTable)
             {
                 uint hash = GenerateHash(entry);
 
 
                 // The table name is the entry's position in the list; the list has no duplicates,
                 // so each position is unique.
-                string table_name = string.Format("{0}", m_bankLooupTable.IndexOf(entry));
+                string table_name = string.Format("{0}", m_bankLookupTable.IndexOf(entry));
 
                 var e = new XElement(
                             "BankNameTable",
