@@ -331,8 +331,7 @@ namespace audSpeechBuilder
                         hash.Value = bankName;
                         // The string table's index is stored as the bank index: its place in m_bankLookupTable.
                         m_stringTable.Add(hash);
-                        int index1 = m_stringTable.IndexOf(bankName);
-                        speechContext.BankNameIndex = (uint)index1;
+                        speechContext.BankNameIndex = (uint)m_stringTable.IndexOf(bankName);
                         speechContext.BankName = bankName;
                         if (!m_bankLookupTable.Contains(bankName))
                         {
