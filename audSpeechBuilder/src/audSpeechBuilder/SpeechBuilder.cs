@@ -628,8 +628,7 @@ namespace audSpeechBuilder
                                 //only ever 0 or 1 varGroupDataNames in the list of varGroupData names
                                 if (c.VariationDataName.Count > 0)
                                 {
-                                    var mg = new XElement("ref", c.VariationDataName[0]);
-                                    varGroupData.Add(mg);
+                                    varGroupData.Add(new XElement("ref", c.VariationDataName[0]));
                                     isValid = true;
                                 }
                                 break;
