@@ -434,9 +434,6 @@ namespace audSpeechBuilder
         {
             foreach (var entry in m_bankLookupTable)
             {
-                uint hash = GenerateHash(entry);
-
-
                 // The table name is the entry's position in the list; the list has no duplicates,
                 // so each position is unique.
                 string table_name = string.Format("{0}", m_bankLookupTable.IndexOf(entry));
@@ -487,8 +484,6 @@ namespace audSpeechBuilder
         {
             foreach (var voice in this.m_speechEntries)
             {
-                uint vNameHash = voice.NameHash;
-
                 foreach (var context in voice.Contexts)
                 {
                     // Used is still false here because this pass runs before
