@@ -410,19 +410,19 @@ namespace audSpeechBuilder
         private XDocument BuildSpeechXML(ILog log)
         {
             // First child node
-            var xmlflags = new XElement("Objects");
+            var objectsElement = new XElement("Objects");
 
             // Serialize out data
-            SerializeVariationGroupInfoData(xmlflags);
+            SerializeVariationGroupInfoData(objectsElement);
 
-            SerializeVoiceContextVariationXMLData(xmlflags, log);
+            SerializeVoiceContextVariationXMLData(objectsElement, log);
 
-            SerializePainData(xmlflags);
+            SerializePainData(objectsElement);
 
-            SerializeBankLookupData(xmlflags);
+            SerializeBankLookupData(objectsElement);
 
             // Write out the XML
-            XDocument doc = new XDocument(xmlflags);
+            XDocument doc = new XDocument(objectsElement);
             if (!string.IsNullOrEmpty(DumpXMLFile))
             {
                 Save(doc, DumpXMLFile);
