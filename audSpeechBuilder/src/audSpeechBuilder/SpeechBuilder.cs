@@ -588,12 +588,12 @@ namespace audSpeechBuilder
                         string ctxHash = string.Format("{0:X}", ctxNameHash);
 
                         //VoiceContextInfo xml here
-                        var xmlflags = new XElement(
+                        var voiceContextInfo = new XElement(
                                 "VoiceContextInfo",
                                 new XAttribute("name", ctxHash));
 
                         var element = new XElement("Description", voice.Name.ToUpper() + " - " + context.Name.ToUpper());
-                        xmlflags.Add(element);
+                        voiceContextInfo.Add(element);
 
                         bool isValid = false;
                         //VoiceContextInforVarGroupData here - only add it if you need to reference it.
@@ -615,8 +615,8 @@ namespace audSpeechBuilder
                                 var numVariationsElement = new XElement("numVariations", context.NumVariations);
                                 var bankNameTableIndexElement = new XElement("bankNameTableIndex", context.BankNameIndex);
 
-                                xmlflags.Add(numVariationsElement);
-                                xmlflags.Add(bankNameTableIndexElement);
+                                voiceContextInfo.Add(numVariationsElement);
+                                voiceContextInfo.Add(bankNameTableIndexElement);
 
                                 c.Used = true;
 
@@ -630,7 +630,7 @@ namespace audSpeechBuilder
                             }
                         }
 
-                        parentElement.Add(xmlflags);
+                        parentElement.Add(voiceContextInfo);
                         if (isValid)// only add to the list if there is a valid variation group (it'll never happen in the game)
                         {
                             parentElement.Add(varGroupData);
