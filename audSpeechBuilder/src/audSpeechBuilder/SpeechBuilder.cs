@@ -207,11 +207,11 @@ namespace audSpeechBuilder
                         speechEntry.NameHash = voiceNameHash;
                         speechEntry.Name = voiceName;
                         String painType = "";
-                        foreach (var packNodeTag in voiceNode.Descendants("Tag"))
+                        foreach (var voiceNodeTag in voiceNode.Descendants("Tag"))
                         {
-                            if (string.Compare(packNodeTag.Attribute("name").Value, "pain", true) == 0)
+                            if (string.Compare(voiceNodeTag.Attribute("name").Value, "pain", true) == 0)
                             {
-                                painType = packNodeTag.Attribute("value").Value;
+                                painType = voiceNodeTag.Attribute("value").Value;
                                 break;
                             }
                         }
@@ -234,11 +234,11 @@ namespace audSpeechBuilder
                     else
                     {
                         String painType = "";
-                        foreach (var packNodeTag in voiceNode.Descendants("Tag"))
+                        foreach (var voiceNodeTag in voiceNode.Descendants("Tag"))
                         {
-                            if (string.Compare(packNodeTag.Attribute("name").Value, "pain", true) == 0)
+                            if (string.Compare(voiceNodeTag.Attribute("name").Value, "pain", true) == 0)
                             {
-                                painType = packNodeTag.Attribute("value").Value;
+                                painType = voiceNodeTag.Attribute("value").Value;
                                 break;
                             }
                         }
