@@ -56,7 +56,7 @@ namespace audSpeechBuilder
         private uint m_totalNumberOfContexts = 0;
         private uint m_totalNumberVariationElements = 0;
         private readonly IStringTable m_stringTable = new StringTable();
-        private readonly List<string> m_bankLooupTable = new List<string>();
+        private readonly List<string> m_bankLookupTable = new List<string>();
         private readonly Dictionary<string, uint> m_voiceLookup = new Dictionary<string, uint>();
 
         public string XSLFile { get; private set; }
@@ -207,11 +207,11 @@ namespace audSpeechBuilder
                         speechEntry.NameHash = voiceNameHash;
                         speechEntry.Name = voiceName;
                         String painType = "";
-                        foreach (var packNodeTag in voiceNode.Descendants("Tag"))
+                        foreach (var voiceNodeTag in voiceNode.Descendants("Tag"))
                         {
-                            if (string.Compare(packNodeTag.Attribute("name").Value, "pain", true) == 0)
+                            if (string.Compare(voiceNodeTag.Attribute("name").Value, "pain", true) == 0)
                             {
-                                painType = packNodeTag.Attribute("value").Value;
+                                painType = voiceNodeTag.Attribute("value").Value;
                                 break;
                             }
                         }
@@ -234,11 +234,11 @@ namespace audSpeechBuilder
                     else
                     {
                         String painType = "";
-                        foreach (var packNodeTag in voiceNode.Descendants("Tag"))
+                        foreach (var voiceNodeTag in voiceNode.Descendants("Tag"))
                         {
-                            if (string.Compare(packNodeTag.Attribute("name").Value, "pain", true) == 0)
+                            if (string.Compare(voiceNodeTag.Attribute("name").Value, "pain", true) == 0)
                             {
-                                painType = packNodeTag.Attribute("value").Value;
+                                painType = voiceNodeTag.Attribute("value").Value;
                                 break;
                             }
                         }
@@ -329,14 +329,13 @@ namespace audSpeechBuilder
 
                         rage.ToolLib.Hash hash = new rage.ToolLib.Hash();
                         hash.Value = bankName;
-                        // The string table's index is stored as the bank index: its place in m_bankLooupTable.
+                        // The string table's index is stored as the bank index: its place in m_bankLookupTable.
                         m_stringTable.Add(hash);
-                        int index1 = m_stringTable.IndexOf(bankName);
-                        speechContext.BankNameIndex = (uint)index1;
+                        speechContext.BankNameIndex = (uint)m_stringTable.IndexOf(bankName);
                         speechContext.BankName = bankName;
-                        if (!m_bankLooupTable.Contains(bankName))
+                        if (!m_bankLookupTable.Contains(bankName))
                         {
-                            m_bankLooupTable.Add(bankName);
+                            m_bankLookupTable.Add(bankName);
                         }
 
                         contexts.Add(speechContext);
@@ -411,19 +410,19 @@ namespace audSpeechBuilder
         private XDocument BuildSpeechXML(ILog log)
         {
             // First child node
-            var xmlflags = new XElement("Objects");
+            var objectsElement = new XElement("Objects");
 
             // Serialize out data
-            SerializeVariationGroupInfoData(xmlflags);
+            SerializeVariationGroupInfoData(objectsElement);
 
-            SerializeVoiceContextVariationXMLData(xmlflags, log);
+            SerializeVoiceContextVariationXMLData(objectsElement, log);
 
-            SerializePainData(xmlflags);
+            SerializePainData(objectsElement);
 
-            SerializeBankLookupData(xmlflags);
+            SerializeBankLookupData(objectsElement);
 
             // Write out the XML
-            XDocument doc = new XDocument(xmlflags);
+            XDocument doc = new XDocument(objectsElement);
             if (!string.IsNullOrEmpty(DumpXMLFile))
             {
                 Save(doc, DumpXMLFile);
@@ -433,14 +432,11 @@ namespace audSpeechBuilder
 
         private void SerializeBankLookupData(XElement parentElement)
         {
-            foreach (var entry in m_bankLooupTable)
+            foreach (var entry in m_bankLookupTable)
             {
-                uint hash = GenerateHash(entry);
-
-
                 // The table name is the entry's position in the list; the list has no duplicates,
                 // so each position is unique.
-                string table_name = string.Format("{0}", m_bankLooupTable.IndexOf(entry));
+                string table_name = string.Format("{0}", m_bankLookupTable.IndexOf(entry));
 
                 var e = new XElement(
                             "BankNameTable",
@@ -488,8 +484,6 @@ namespace audSpeechBuilder
         {
             foreach (var voice in this.m_speechEntries)
             {
-                uint vNameHash = voice.NameHash;
-
                 foreach (var context in voice.Contexts)
                 {
                     // Used is still false here because this pass runs before
@@ -594,12 +588,12 @@ namespace audSpeechBuilder
                         string ctxHash = string.Format("{0:X}", ctxNameHash);
 
                         //VoiceContextInfo xml here
-                        var xmlflags = new XElement(
+                        var voiceContextInfo = new XElement(
                                 "VoiceContextInfo",
                                 new XAttribute("name", ctxHash));
 
                         var element = new XElement("Description", voice.Name.ToUpper() + " - " + context.Name.ToUpper());
-                        xmlflags.Add(element);
+                        voiceContextInfo.Add(element);
 
                         bool isValid = false;
                         //VoiceContextInforVarGroupData here - only add it if you need to reference it.
@@ -621,23 +615,22 @@ namespace audSpeechBuilder
                                 var numVariationsElement = new XElement("numVariations", context.NumVariations);
                                 var bankNameTableIndexElement = new XElement("bankNameTableIndex", context.BankNameIndex);
 
-                                xmlflags.Add(numVariationsElement);
-                                xmlflags.Add(bankNameTableIndexElement);
+                                voiceContextInfo.Add(numVariationsElement);
+                                voiceContextInfo.Add(bankNameTableIndexElement);
 
                                 c.Used = true;
 
                                 //only ever 0 or 1 varGroupDataNames in the list of varGroupData names
                                 if (c.VariationDataName.Count > 0)
                                 {
-                                    var mg = new XElement("ref", c.VariationDataName[0]);
-                                    varGroupData.Add(mg);
+                                    varGroupData.Add(new XElement("ref", c.VariationDataName[0]));
                                     isValid = true;
                                 }
                                 break;
                             }
                         }
 
-                        parentElement.Add(xmlflags);
+                        parentElement.Add(voiceContextInfo);
                         if (isValid)// only add to the list if there is a valid variation group (it'll never happen in the game)
                         {
                             parentElement.Add(varGroupData);
