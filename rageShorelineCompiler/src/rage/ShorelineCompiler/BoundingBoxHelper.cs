@@ -66,22 +66,22 @@ namespace rage.ShorelineCompiler
         /// </summary>
         public bool ContainsPointFlat(Vector3 point)
         {
-            return IsGreaterThanOrEqualAllFLat(point, m_min) && IsLessThanOrEqualAllFLat(point, m_max);
+            return IsGreaterThanOrEqualAllFlat(point, m_min) && IsLessThanOrEqualAllFlat(point, m_max);
         }
 
-        private bool IsGreaterThanOrEqualAllFLat(Vector3 ponint, Vector3 point2)
+        private bool IsGreaterThanOrEqualAllFlat(Vector3 point, Vector3 point2)
         {
-            if (ponint.GetX() >= point2.GetX() && ponint.GetY() >= point2.GetY())
+            if (point.GetX() >= point2.GetX() && point.GetY() >= point2.GetY())
             {
                 return true;
             }
             return false;
         }
 
-        private bool IsLessThanOrEqualAllFLat(Vector3 ponint, Vector3 point2)
+        private bool IsLessThanOrEqualAllFlat(Vector3 point, Vector3 point2)
         {
             // Argument order is reversed here, so this checks point <= max on X and Y.
-            if (point2.GetX() >= ponint.GetX() && point2.GetY() >= ponint.GetY())
+            if (point2.GetX() >= point.GetX() && point2.GetY() >= point.GetY())
             {
                 return true;
             }
