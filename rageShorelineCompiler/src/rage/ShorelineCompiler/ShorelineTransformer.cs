@@ -21,9 +21,9 @@ namespace rage.ShorelineCompiler
         {
             TransformResult ret = new TransformResult { Result = null };
 
-            BoundingBoxHelper m_gatherBounds = new BoundingBoxHelper();
+            BoundingBoxHelper gatherBounds = new BoundingBoxHelper();
             // Starting from the zero box would wrongly pull the bounds out to the origin.
-            m_gatherBounds.Invalidate();
+            gatherBounds.Invalidate();
 
             //use Instance nodes, falling back to ShoreLinePoints nodes (for legacy)
             IEnumerable<XElement> points = element.Element("ShoreLinePoints").Elements("Instance");
@@ -39,7 +39,7 @@ namespace rage.ShorelineCompiler
 
             for (int i = 0; i < vertices.Count(); i++)
             {
-                m_gatherBounds.GrowPoint(vertices[i]);
+                gatherBounds.GrowPoint(vertices[i]);
             }
 
             // check if quad indices need computing - if FirstQuadIndex = -1, we need to compute it for all quad indices
@@ -59,22 +59,22 @@ namespace rage.ShorelineCompiler
                     BoundingBoxHelper firstQuad = new BoundingBoxHelper();
                     // With points spanning X 0..10 and Y 0..20, the quads cover X 0..5/Y 0..10, X
                     // 5..10/Y 0..10, X 5..10/Y 10..20 and X 0..5/Y 10..20.
-                    firstQuad.Set(m_gatherBounds.GetMin(), m_gatherBounds.GetCenter());
+                    firstQuad.Set(gatherBounds.GetMin(), gatherBounds.GetCenter());
 
                     BoundingBoxHelper secondQuad = new BoundingBoxHelper();
-                    Vector3 min = new Vector3(m_gatherBounds.GetCenter().GetX(), m_gatherBounds.GetMin().GetY(), m_gatherBounds.GetMin().GetZ());
+                    Vector3 min = new Vector3(gatherBounds.GetCenter().GetX(), gatherBounds.GetMin().GetY(), gatherBounds.GetMin().GetZ());
                     // The second and fourth quads get min Z as their max Z, but containment
                     // ignores Z.
-                    Vector3 max = new Vector3(m_gatherBounds.GetMax().GetX(), m_gatherBounds.GetCenter().GetY(), m_gatherBounds.GetMin().GetZ());
+                    Vector3 max = new Vector3(gatherBounds.GetMax().GetX(), gatherBounds.GetCenter().GetY(), gatherBounds.GetMin().GetZ());
                     secondQuad.Set(min, max);
 
                     BoundingBoxHelper thirdQuad = new BoundingBoxHelper();
                     // The third quad keeps the full Z range; only X and Y are compared.
-                    thirdQuad.Set(m_gatherBounds.GetCenter(), m_gatherBounds.GetMax());
+                    thirdQuad.Set(gatherBounds.GetCenter(), gatherBounds.GetMax());
 
                     BoundingBoxHelper fourthQuad = new BoundingBoxHelper();
-                    min = new Vector3(m_gatherBounds.GetMin().GetX(), m_gatherBounds.GetCenter().GetY(), m_gatherBounds.GetMin().GetZ());
-                    max = new Vector3(m_gatherBounds.GetCenter().GetX(), m_gatherBounds.GetMax().GetY(), m_gatherBounds.GetMin().GetZ());
+                    min = new Vector3(gatherBounds.GetMin().GetX(), gatherBounds.GetCenter().GetY(), gatherBounds.GetMin().GetZ());
+                    max = new Vector3(gatherBounds.GetCenter().GetX(), gatherBounds.GetMax().GetY(), gatherBounds.GetMin().GetZ());
                     fourthQuad.Set(min, max);
 
                     #endregion
