@@ -84,12 +84,12 @@ namespace rage.SoundTransformer
 
 
             // clamp start offset parameters if the offset is too small and outwith the correct range
-            var startOffet = element.Element("StartOffset");
+            var startOffset = element.Element("StartOffset");
             var startOffsetVar = element.Element("StartOffsetVariance");
             var startOffsetPct = element.Element("StartOffsetPercentage");
-            if(startOffet != null)
+            if(startOffset != null)
             {
-                int so = int.Parse(startOffet.Value);
+                int so = int.Parse(startOffset.Value);
 
                 // Only the exact string "yes" marks the offset as a percentage; any other value
                 // leaves the range check off.
@@ -98,7 +98,7 @@ namespace rage.SoundTransformer
                     if( so < 0 || so > 100)
                     {
                         element.Add(new XElement("Warning", "percentage start offset outwith valid range - ignoring"));
-                        startOffet.Value = "0";
+                        startOffset.Value = "0";
                         // The local copy is reset too, so the variance check below compares
                         // against the clamped value of 0.
                         so = 0;
@@ -113,7 +113,7 @@ namespace rage.SoundTransformer
                     if(soVar > so)
                     {
                         element.Add(new XElement("Warning", "Start offset variance is greater than start offset - clamping"));
-                        startOffsetVar.SetValue(startOffet.Value);
+                        startOffsetVar.SetValue(startOffset.Value);
                     }
                 }
             }
