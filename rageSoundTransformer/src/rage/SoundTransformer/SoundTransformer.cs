@@ -161,8 +161,7 @@ namespace rage.SoundTransformer
         private IEnumerable<XElement> FindPopulatedVariables(XElement element)
         {
             // find any editor tagged variable elements which are actually populated
-            var ves = element.Elements().Where( x => (m_VariableMap.ContainsKey(x.Name.LocalName) && !String.IsNullOrEmpty(x.Value)) );
-            return ves;
+            return element.Elements().Where( x => (m_VariableMap.ContainsKey(x.Name.LocalName) && !String.IsNullOrEmpty(x.Value)) );
         }
 
         
