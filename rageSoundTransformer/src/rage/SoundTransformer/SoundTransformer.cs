@@ -235,10 +235,10 @@ namespace rage.SoundTransformer
 
         }
 
-        private void MapWrapperVariables(XElement s, IEnumerable<XElement> variableFields)
+        private void MapWrapperVariables(XElement wrapper, IEnumerable<XElement> variableFields)
         {
             // add the variable reference block
-            s.Add( FixupFieldNames(variableFields) );
+            wrapper.Add( FixupFieldNames(variableFields) );
         }
 
         // This method goes through a sounds file, finds all occurrences of the editor tagged Variable fields and routes them using their wrapper/VR
