@@ -328,20 +328,20 @@ namespace rage.DynamicMixer
         private void InitMixGroupCategoryTree(TreeNode<string> parent, TreeNode<string> originalNode, HashSet<string> categoriesNeeded)
         {
             // Add all children that are in categoriesNeeded
-            foreach (var originalChldNode in originalNode.Children)
+            foreach (var originalChildNode in originalNode.Children)
             {
                 // If one of the children is in the list, we need to recursively create copies of it and all ancestors
-                if (categoriesNeeded.Contains(originalChldNode.Data))
+                if (categoriesNeeded.Contains(originalChildNode.Data))
                 {
-                    TreeNode<string> newChldNode = new TreeNode<string>(parent) { Data = originalChldNode.Data };
-                    parent.Children.Add(newChldNode);
+                    TreeNode<string> newChildNode = new TreeNode<string>(parent) { Data = originalChildNode.Data };
+                    parent.Children.Add(newChildNode);
 
-                    InitMixGroupCategoryTree(newChldNode, originalChldNode, categoriesNeeded);
+                    InitMixGroupCategoryTree(newChildNode, originalChildNode, categoriesNeeded);
                 } 
                 else
                 {
                     // Skip this node because we don't need it
-                    InitMixGroupCategoryTree(parent, originalChldNode, categoriesNeeded);
+                    InitMixGroupCategoryTree(parent, originalChildNode, categoriesNeeded);
                 }
             }
         }
