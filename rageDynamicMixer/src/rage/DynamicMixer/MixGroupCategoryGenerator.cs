@@ -18,7 +18,7 @@ namespace rage.DynamicMixer
         private ITypeDefinitionsManager typeDefManager;
         private Tree<string> categoryTree;
         private Dictionary<string, HashSet<string>> mixGroupPatches;
-        private List<string> mixGroupsNames;
+        private List<string> mixGroupNames;
         private Dictionary<string, IList<string>> patchCategories;
         private Dictionary<string, HashSet<string>> mixGroupCategories;
         private Dictionary<string, Tree<string>> mixGroupCategoryTrees;
@@ -111,14 +111,14 @@ namespace rage.DynamicMixer
             mixGroupPatches = new Dictionary<string, HashSet<string>>();
 
             // Track our mix group names here so we only generate maps for mix groups that are defined.
-            mixGroupsNames = new List<String>();
+            mixGroupNames = new List<String>();
             foreach (var mixGroupElem in objsElem.Elements("MixGroup"))
             {
                 // A MixGroup without a name is skipped here, but the pass at the end of this
                 // method throws on the same element.
                 if (mixGroupElem != null && mixGroupElem.Attribute("name") != null)
                 {
-                    mixGroupsNames.Add(mixGroupElem.Attribute("name").Value);
+                    mixGroupNames.Add(mixGroupElem.Attribute("name").Value);
                 }
             }
                 
@@ -362,7 +362,7 @@ namespace rage.DynamicMixer
                 Tree<string> catTree = mixGroupKvp.Value;
 
                 // Only generate a map if the mix group is defined as a MixGroup object
-                if (mixGroupsNames.Contains(mixGroupName))
+                if (mixGroupNames.Contains(mixGroupName))
                 {
                     XElement mapElem = new XElement("MixGroupCategoryMap");
                     // Example: mix group "MG1" yields "MG1_MAP".
