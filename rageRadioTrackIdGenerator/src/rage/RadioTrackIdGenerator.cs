@@ -180,14 +180,14 @@ namespace rage
                         new XAttribute("folder", objName));
                 objsElem.Add(objElem);
 
-                uint lastByteIndex = uint.MaxValue;
+                uint lastPosition = uint.MaxValue;
                 uint lastId = 0;
                 foreach(TextMarker marker in objMarkers[objName].OrderBy(m => m.position))
                 {
                     // Skips a marker only when both its beat number and offset equal the one just
                     // written, so exact duplicates at the same time collapse to one entry. The
-                    // first marker always passes because lastByteIndex starts at uint.MaxValue.
-                    if(marker.trackId == lastId && marker.position == lastByteIndex)
+                    // first marker always passes because lastPosition starts at uint.MaxValue.
+                    if(marker.trackId == lastId && marker.position == lastPosition)
                     {
                         continue;
                     }
@@ -197,7 +197,7 @@ namespace rage
 
                     objElem.Add(textIdElem);
 
-                    lastByteIndex = marker.position;
+                    lastPosition = marker.position;
                     lastId = marker.trackId;
                 }
             }
