@@ -26,11 +26,11 @@ namespace rage
             outDoc.Add(objects);
 
             var usedNames = new List<VoiceVariationInfo>();
-            foreach (var wave in inputDoc.Descendants("Bank"))
+            foreach (var bank in inputDoc.Descendants("Bank"))
             {
                 // Every Tag must carry a name attribute, or this throws.
-                var notForGirls = wave.Descendants("Tag").Where(x => x.Attribute("name").Value.Equals("notForGirls"));
-                var voices = wave.Descendants("Tag").Where(x => x.Attribute("name").Value.Equals("voice")).Select(x => x.Attribute("value").Value);
+                var notForGirls = bank.Descendants("Tag").Where(x => x.Attribute("name").Value.Equals("notForGirls"));
+                var voices = bank.Descendants("Tag").Where(x => x.Attribute("name").Value.Equals("voice")).Select(x => x.Attribute("value").Value);
                 if (!voices.Any())
                 {
                     continue;
