@@ -84,12 +84,12 @@ namespace rage.SoundTransformer
 
 
             // clamp start offset parameters if the offset is too small and outwith the correct range
-            var startOffet = element.Element("StartOffset");
+            var startOffset = element.Element("StartOffset");
             var startOffsetVar = element.Element("StartOffsetVariance");
             var startOffsetPct = element.Element("StartOffsetPercentage");
-            if(startOffet != null)
+            if(startOffset != null)
             {
-                int so = int.Parse(startOffet.Value);
+                int so = int.Parse(startOffset.Value);
 
                 // Only the exact string "yes" marks the offset as a percentage; any other value
                 // leaves the range check off.
@@ -98,7 +98,7 @@ namespace rage.SoundTransformer
                     if( so < 0 || so > 100)
                     {
                         element.Add(new XElement("Warning", "percentage start offset outwith valid range - ignoring"));
-                        startOffet.Value = "0";
+                        startOffset.Value = "0";
                         // The local copy is reset too, so the variance check below compares
                         // against the clamped value of 0.
                         so = 0;
@@ -113,7 +113,7 @@ namespace rage.SoundTransformer
                     if(soVar > so)
                     {
                         element.Add(new XElement("Warning", "Start offset variance is greater than start offset - clamping"));
-                        startOffsetVar.SetValue(startOffet.Value);
+                        startOffsetVar.SetValue(startOffset.Value);
                     }
                 }
             }
@@ -161,8 +161,7 @@ namespace rage.SoundTransformer
         private IEnumerable<XElement> FindPopulatedVariables(XElement element)
         {
             // find any editor tagged variable elements which are actually populated
-            var ves = element.Elements().Where( x => (m_VariableMap.ContainsKey(x.Name.LocalName) && !String.IsNullOrEmpty(x.Value)) );
-            return ves;
+            return element.Elements().Where( x => (m_VariableMap.ContainsKey(x.Name.LocalName) && !String.IsNullOrEmpty(x.Value)) );
         }
 
         
@@ -236,10 +235,10 @@ namespace rage.SoundTransformer
 
         }
 
-        private void MapWrapperVariables(XElement s, IEnumerable<XElement> variableFields)
+        private void MapWrapperVariables(XElement wrapper, IEnumerable<XElement> variableFields)
         {
             // add the variable reference block
-            s.Add( FixupFieldNames(variableFields) );
+            wrapper.Add( FixupFieldNames(variableFields) );
         }
 
         // This method goes through a sounds file, finds all occurrences of the editor tagged Variable fields and routes them using their wrapper/VR
