@@ -46,8 +46,8 @@ namespace rage.AMPCompiler
             // The configuration is opened next to the executing assembly's file path. The
             // constructor throws if the OptTimingsCsv setting is absent, because the lookup result
             // is dereferenced directly.
-            string runtimeDirectory = new Uri(System.Reflection.Assembly.GetExecutingAssembly().CodeBase).LocalPath;
-            System.Configuration.Configuration config = System.Configuration.ConfigurationManager.OpenExeConfiguration(runtimeDirectory);
+            string assemblyPath = new Uri(System.Reflection.Assembly.GetExecutingAssembly().CodeBase).LocalPath;
+            System.Configuration.Configuration config = System.Configuration.ConfigurationManager.OpenExeConfiguration(assemblyPath);
 
             string optTimingsCsv = config.AppSettings.Settings["OptTimingsCsv"].Value;
 
