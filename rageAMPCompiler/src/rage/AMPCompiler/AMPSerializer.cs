@@ -843,16 +843,16 @@ namespace rage.AMPCompiler
                     output.Write(outputs[i].Encode());
                 }
 
-                uint i2 = 0;
+                uint inputIndex = 0;
                 // For replacing instructions the first input is not written, because it must be
                 // the same reference as output 0 (asserted above). The instruction reads and
                 // writes that one location, and the word still records the full input count.
                 if (replacing)
-                    i2 = 1;
+                    inputIndex = 1;
 
-                for (; i2 < inputCount; ++i2)
+                for (; inputIndex < inputCount; ++inputIndex)
                 {
-                    output.Write(inputs[i2].Encode());
+                    output.Write(inputs[inputIndex].Encode());
                 }
 
                 // A stateful instruction gets the next free state offset appended after its
