@@ -861,11 +861,11 @@ namespace rage.AMPCompiler
                 if (opcodeStateRequirements.ContainsKey(mappedInstruction))
                 {
                     // The map values are counts of state blocks, added to stateOffset and written
-                    // to the numStateBlocks header field, despite the variable name.
-                    int bytesRequired = opcodeStateRequirements[mappedInstruction];
+                    // to the numStateBlocks header field.
+                    int stateBlocksRequired = opcodeStateRequirements[mappedInstruction];
                     UInt16 assignedOffset = (UInt16)stateOffset;
                     output.Write(assignedOffset);
-                    stateOffset += bytesRequired;
+                    stateOffset += stateBlocksRequired;
                 }
                 // The cost is summed as a float and truncated to uint when it is written to the
                 // header.
