@@ -863,8 +863,7 @@ namespace rage.AMPCompiler
                     // The map values are counts of state blocks, added to stateOffset and written
                     // to the numStateBlocks header field.
                     int stateBlocksRequired = opcodeStateRequirements[mappedInstruction];
-                    UInt16 assignedOffset = (UInt16)stateOffset;
-                    output.Write(assignedOffset);
+                    output.Write((UInt16)stateOffset);
                     stateOffset += stateBlocksRequired;
                 }
                 // The cost is summed as a float and truncated to uint when it is written to the
