@@ -46,8 +46,8 @@ namespace rage.AMPCompiler
             // The configuration is opened next to the executing assembly's file path. The
             // constructor throws if the OptTimingsCsv setting is absent, because the lookup result
             // is dereferenced directly.
-            string runtimeDirectory = new Uri(System.Reflection.Assembly.GetExecutingAssembly().CodeBase).LocalPath;
-            System.Configuration.Configuration config = System.Configuration.ConfigurationManager.OpenExeConfiguration(runtimeDirectory);
+            string assemblyPath = new Uri(System.Reflection.Assembly.GetExecutingAssembly().CodeBase).LocalPath;
+            System.Configuration.Configuration config = System.Configuration.ConfigurationManager.OpenExeConfiguration(assemblyPath);
 
             string optTimingsCsv = config.AppSettings.Settings["OptTimingsCsv"].Value;
 
@@ -843,16 +843,16 @@ namespace rage.AMPCompiler
                     output.Write(outputs[i].Encode());
                 }
 
-                uint i2 = 0;
+                uint inputIndex = 0;
                 // For replacing instructions the first input is not written, because it must be
                 // the same reference as output 0 (asserted above). The instruction reads and
                 // writes that one location, and the word still records the full input count.
                 if (replacing)
-                    i2 = 1;
+                    inputIndex = 1;
 
-                for (; i2 < inputCount; ++i2)
+                for (; inputIndex < inputCount; ++inputIndex)
                 {
-                    output.Write(inputs[i2].Encode());
+                    output.Write(inputs[inputIndex].Encode());
                 }
 
                 // A stateful instruction gets the next free state offset appended after its
@@ -861,11 +861,10 @@ namespace rage.AMPCompiler
                 if (opcodeStateRequirements.ContainsKey(mappedInstruction))
                 {
                     // The map values are counts of state blocks, added to stateOffset and written
-                    // to the numStateBlocks header field, despite the variable name.
-                    int bytesRequired = opcodeStateRequirements[mappedInstruction];
-                    UInt16 assignedOffset = (UInt16)stateOffset;
-                    output.Write(assignedOffset);
-                    stateOffset += bytesRequired;
+                    // to the numStateBlocks header field.
+                    int stateBlocksRequired = opcodeStateRequirements[mappedInstruction];
+                    output.Write((UInt16)stateOffset);
+                    stateOffset += stateBlocksRequired;
                 }
                 // The cost is summed as a float and truncated to uint when it is written to the
                 // header.
