@@ -85,9 +85,8 @@ namespace rage.AMPCompiler
             var moduleInstances = new List<ModuleInstance>();
             moduleInstances.AddRange(moduleElements.Select(me => this.InstanceFactory.Create(me)));
 
-            foreach (var m in moduleInstances)
+            foreach (var instance in moduleInstances)
             {
-                var instance = m;
                 if (instance.IsAudioInput)
                 {
                     this.AudioInputs.Add(instance);
@@ -98,9 +97,8 @@ namespace rage.AMPCompiler
                 }
             }
 
-            foreach (var m in moduleInstances)
+            foreach (var instance in moduleInstances)
             {
-                var instance = m;
                 instance.SetupConnections(moduleInstances);
             }
 
@@ -119,9 +117,8 @@ namespace rage.AMPCompiler
         {
             var modulesToRemove = new List<ModuleInstance>();
 
-            foreach (var o in this.ModuleInstances)
+            foreach (var instance in this.ModuleInstances)
             {
-                var instance = o;
                 if (instance.DebugOnly)
                 {
                     modulesToRemove.Add(instance);
@@ -160,9 +157,8 @@ namespace rage.AMPCompiler
                 }
             }
 
-            foreach (var o in modulesToRemove)
+            foreach (var instance in modulesToRemove)
             {
-                var instance = o;
                 RemoveModule(instance);
             }
         }
@@ -176,14 +172,12 @@ namespace rage.AMPCompiler
             var usedModules = new List<ModuleInstance>();
             foreach (var module in this.AudioOutputs)
             {
-                var currentNode = module;
-                this.CreateRecursiveModuleList(currentNode, usedModules);
+                this.CreateRecursiveModuleList(module, usedModules);
             }
 
             var modulesToRemove = this.ModuleInstances.Except(usedModules).ToList();
-            foreach (var m in modulesToRemove)
+            foreach (var instance in modulesToRemove)
             {
-                var instance = m;
                 if (instance.ShouldRemoveWhenDisconnected())
                 {
                     this.RemoveModule(instance);
