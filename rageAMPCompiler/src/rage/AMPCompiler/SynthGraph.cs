@@ -102,8 +102,7 @@ namespace rage.AMPCompiler
                 instance.SetupConnections(moduleInstances);
             }
 
-            var returnModuleInstances = moduleInstances;
-            return returnModuleInstances;
+            return moduleInstances;
         }
 
         #region Optimization
@@ -524,30 +523,26 @@ namespace rage.AMPCompiler
         {
             // Outputs without an assigned buffer are left out, so the output count written can be
             // lower than AudioOutputs.Count.
-            var returnElement = new XElement("Outputs", AudioOutputs.Where(o => o.Inputs[0].Buffer != null).Select(o => new XElement("Instance", new XElement("BufferId", o.Inputs[0].Buffer.BufferId))));
-            return returnElement;
+            return new XElement("Outputs", AudioOutputs.Where(o => o.Inputs[0].Buffer != null).Select(o => new XElement("Instance", new XElement("BufferId", o.Inputs[0].Buffer.BufferId))));
         }
 
         private XElement SerializeConstants()
         {
             // Constants with index 0 or 1 are not written out, so the reader must supply those two
             // itself; the order written is the allocator's enumeration order.
-            var returnElement = new XElement("Constants", this.RuntimeContext.ConstantAllocator.Constants.Where(c => c.Index > 1).Select(c => new XElement("Instance", new XElement("Value", c.Value))));
-            return returnElement;
+            return new XElement("Constants", this.RuntimeContext.ConstantAllocator.Constants.Where(c => c.Index > 1).Select(c => new XElement("Instance", new XElement("Value", c.Value))));
         }
 
         private XElement SerializeVariables()
         {
-            var returnElement = new XElement("InputVariables", this.RuntimeContext.InputVariables.Variables.Select(o => new XElement("Instance", new XElement("Name", o.Name), new XElement("InitialValue", o.InitialValue))));
-            return returnElement;
+            return new XElement("InputVariables", this.RuntimeContext.InputVariables.Variables.Select(o => new XElement("Instance", new XElement("Name", o.Name), new XElement("InitialValue", o.InitialValue))));
         }
 
         private XElement SerializeProcess()
         {
             // Written in list order, which after ComputeProcessingStages is ascending stage order;
             // this is the runtime execution order.
-            var returnElement = new XElement("Operations", this.ModuleInstances.Where(m => m.ShouldSerialize).Select(m => new XElement("Instance", m.Serialize())));
-            return returnElement; 
+            return new XElement("Operations", this.ModuleInstances.Where(m => m.ShouldSerialize).Select(m => new XElement("Instance", m.Serialize())));
         }
         #endregion
     }
