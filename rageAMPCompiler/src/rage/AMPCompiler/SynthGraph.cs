@@ -52,8 +52,7 @@ namespace rage.AMPCompiler
 
             if (element.Element("ExposedVariable") != null)
             {
-                var exposedVars = element.Element("ExposedVariable").Elements("Instance");
-                foreach (var variableElement in exposedVars)
+                foreach (var variableElement in element.Element("ExposedVariable").Elements("Instance"))
                 {
                     string key = variableElement.Element("Key").Value;
                     int moduleId = int.Parse(variableElement.Element("ModuleId").Value);
@@ -65,8 +64,7 @@ namespace rage.AMPCompiler
                     {
                         // The variable starts from the static value on the module's first input,
                         // so that pin must exist.
-                        int variableId = this.RuntimeContext.InputVariables.Add(key, variableInput.Inputs[0].StaticValue);
-                        variableInput.VariableId = variableId;
+                        variableInput.VariableId = this.RuntimeContext.InputVariables.Add(key, variableInput.Inputs[0].StaticValue);
                     }
                     else
                     {
