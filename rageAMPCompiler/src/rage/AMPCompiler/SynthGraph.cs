@@ -124,11 +124,11 @@ namespace rage.AMPCompiler
                         //try and reconnect the instance via it's input
                         //some things might not be connected, but just have their default static value on their first input that's expecting
                         //to see through - this can occur on things like input wires
-                        foreach (var o1 in instance.Outputs)
+                        foreach (var output in instance.Outputs)
                         {
                             // Copied first because Disconnect changes OutputDestinations while we
                             // loop.
-                            var followingInputs = o1.OutputDestinations.ToList();
+                            var followingInputs = output.OutputDestinations.ToList();
                             foreach (InputPinInstance nextInput in followingInputs)
                             {
                                 nextInput.Disconnect();
@@ -494,9 +494,9 @@ namespace rage.AMPCompiler
         void RemoveModule(ModuleInstance module)
         {
             //disconnect any inputs
-            foreach (var m in module.Inputs)
+            foreach (var input in module.Inputs)
             {
-                m.Disconnect();
+                input.Disconnect();
             }
 
             ModuleInstances.Remove(module);
