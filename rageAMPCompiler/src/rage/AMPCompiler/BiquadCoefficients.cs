@@ -215,7 +215,7 @@ namespace rage.AMPCompiler
 
             BiquadCoefficientValues values = new BiquadCoefficientValues();
 
-            double x = 2.0 * Math.PI * frequency / samplesPerSecond;
+            double omega = 2.0 * Math.PI * frequency / samplesPerSecond;
             double cornerQ, cosOmega, sinOmega, _alpha, norm;
             switch (mode)
             {
@@ -225,9 +225,9 @@ namespace rage.AMPCompiler
                         // 4-pole modes halve the effective Q, so each of the two cascaded sections
                         // is less resonant. At zero resonance the sinh argument divides by zero.
                         cornerQ = (is4Pole ? 0.5 : 1.0);
-                        cosOmega = Math.Cos(x);
-                        sinOmega = Math.Sin(x);
-                        // Worked example: f=1000, x≈0.1309, sin≈0.1305. With resonance 1 and
+                        cosOmega = Math.Cos(omega);
+                        sinOmega = Math.Sin(omega);
+                        // Worked example: f=1000, omega≈0.1309, sin≈0.1305. With resonance 1 and
                         // 2-pole, alpha = 0.1305*sinh(0.5)≈0.068.
                         _alpha = sinOmega * Math.Sinh(0.5 / (resonance * cornerQ));
 
@@ -251,8 +251,8 @@ namespace rage.AMPCompiler
                 case BiquadFilter.BiquadModes.HighPass4Pole:
                     {
                         cornerQ = (is4Pole ? 0.5 : 1.0);
-                        cosOmega = Math.Cos(x);
-                        sinOmega = Math.Sin(x);
+                        cosOmega = Math.Cos(omega);
+                        sinOmega = Math.Sin(omega);
                         _alpha = sinOmega * Math.Sinh(0.5 / (resonance * cornerQ));
 
                         values.a0 = (1.0 + cosOmega) / 2.0;
@@ -277,7 +277,7 @@ namespace rage.AMPCompiler
                         // This is the cotangent of pi*bw/fs. At 100 Hz bandwidth it is about
                         // 1/0.00654≈152.8, so a0≈0.00650.
                         double thetaBandwidth = 1.0 / Math.Tan(Math.PI * (bandwidth / samplesPerSecond));
-                        double cosOmegaTimes2 = 2.0 * Math.Cos(x);
+                        double cosOmegaTimes2 = 2.0 * Math.Cos(omega);
                         values.a0 = 1.0 / (1.0 + thetaBandwidth);
                         values.a1 = 0.0;
                         values.a2 = -1.0 * values.a0;
@@ -291,7 +291,7 @@ namespace rage.AMPCompiler
                         // Uses the tangent, not the cotangent as in band-pass. For a given
                         // bandwidth, a0 here is near 1 rather than near 0.
                         double thetaBandwidth = Math.Tan(Math.PI * (bandwidth / samplesPerSecond));
-                        double cosOmegaTimes2 = 2.0 * Math.Cos(x);
+                        double cosOmegaTimes2 = 2.0 * Math.Cos(omega);
                         values.a0 = 1.0 / (1.0 + thetaBandwidth);
                         values.a1 = -1.0 * values.a0 * cosOmegaTimes2;
                         values.a2 = values.a0;
@@ -302,8 +302,8 @@ namespace rage.AMPCompiler
                 case BiquadFilter.BiquadModes.PeakingEQ:
                     {
                         double Q = frequency / bandwidth;
-                        _alpha = Math.Sin(x) / (2.0 * Q);
-                        cosOmega = Math.Cos(x);
+                        _alpha = Math.Sin(omega) / (2.0 * Q);
+                        cosOmega = Math.Cos(omega);
                         // Resonance is scaled by about sqrt(2) to give the gain A. A=0 makes
                         // alpha/A divide by zero.
                         double A = resonance * 1.4142; // boost
@@ -331,8 +331,8 @@ namespace rage.AMPCompiler
                         // effect.
                         double clampedBandwidth = Math.Min(bandwidth, frequency * 2);
                         double Q = frequency / clampedBandwidth;
-                        _alpha = Math.Sin(x) / (2.0 * Q);
-                        cosOmega = Math.Cos(x);
+                        _alpha = Math.Sin(omega) / (2.0 * Q);
+                        cosOmega = Math.Cos(omega);
                         // Resonance is used directly as the shelf gain A. Sqrt of a negative A
                         // gives NaN.
                         double A = resonance;
@@ -363,8 +363,8 @@ namespace rage.AMPCompiler
                     {
                         double clampedBandwidth = Math.Min(bandwidth, frequency * 2);
                         double Q = frequency / clampedBandwidth;
-                        _alpha = Math.Sin(x) / (2.0 * Q);
-                        cosOmega = Math.Cos(x);
+                        _alpha = Math.Sin(omega) / (2.0 * Q);
+                        cosOmega = Math.Cos(omega);
                         double A = resonance;
 
                         double beta = 2.0 * Math.Sqrt(A) * _alpha;
