@@ -52,8 +52,7 @@ namespace rage.AMPCompiler
 
             if (element.Element("ExposedVariable") != null)
             {
-                var exposedVars = element.Element("ExposedVariable").Elements("Instance");
-                foreach (var variableElement in exposedVars)
+                foreach (var variableElement in element.Element("ExposedVariable").Elements("Instance"))
                 {
                     string key = variableElement.Element("Key").Value;
                     int moduleId = int.Parse(variableElement.Element("ModuleId").Value);
@@ -65,8 +64,7 @@ namespace rage.AMPCompiler
                     {
                         // The variable starts from the static value on the module's first input,
                         // so that pin must exist.
-                        int variableId = this.RuntimeContext.InputVariables.Add(key, variableInput.Inputs[0].StaticValue);
-                        variableInput.VariableId = variableId;
+                        variableInput.VariableId = this.RuntimeContext.InputVariables.Add(key, variableInput.Inputs[0].StaticValue);
                     }
                     else
                     {
@@ -85,9 +83,8 @@ namespace rage.AMPCompiler
             var moduleInstances = new List<ModuleInstance>();
             moduleInstances.AddRange(moduleElements.Select(me => this.InstanceFactory.Create(me)));
 
-            foreach (var m in moduleInstances)
+            foreach (var instance in moduleInstances)
             {
-                var instance = m;
                 if (instance.IsAudioInput)
                 {
                     this.AudioInputs.Add(instance);
@@ -98,14 +95,12 @@ namespace rage.AMPCompiler
                 }
             }
 
-            foreach (var m in moduleInstances)
+            foreach (var instance in moduleInstances)
             {
-                var instance = m;
                 instance.SetupConnections(moduleInstances);
             }
 
-            var returnModuleInstances = moduleInstances;
-            return returnModuleInstances;
+            return moduleInstances;
         }
 
         #region Optimization
@@ -119,9 +114,8 @@ namespace rage.AMPCompiler
         {
             var modulesToRemove = new List<ModuleInstance>();
 
-            foreach (var o in this.ModuleInstances)
+            foreach (var instance in this.ModuleInstances)
             {
-                var instance = o;
                 if (instance.DebugOnly)
                 {
                     modulesToRemove.Add(instance);
@@ -130,11 +124,11 @@ namespace rage.AMPCompiler
                         //try and reconnect the instance via it's input
                         //some things might not be connected, but just have their default static value on their first input that's expecting
                         //to see through - this can occur on things like input wires
-                        foreach (var o1 in instance.Outputs)
+                        foreach (var output in instance.Outputs)
                         {
                             // Copied first because Disconnect changes OutputDestinations while we
                             // loop.
-                            var followingInputs = o1.OutputDestinations.ToList();
+                            var followingInputs = output.OutputDestinations.ToList();
                             foreach (InputPinInstance nextInput in followingInputs)
                             {
                                 nextInput.Disconnect();
@@ -160,9 +154,8 @@ namespace rage.AMPCompiler
                 }
             }
 
-            foreach (var o in modulesToRemove)
+            foreach (var instance in modulesToRemove)
             {
-                var instance = o;
                 RemoveModule(instance);
             }
         }
@@ -176,14 +169,12 @@ namespace rage.AMPCompiler
             var usedModules = new List<ModuleInstance>();
             foreach (var module in this.AudioOutputs)
             {
-                var currentNode = module;
-                this.CreateRecursiveModuleList(currentNode, usedModules);
+                this.CreateRecursiveModuleList(module, usedModules);
             }
 
             var modulesToRemove = this.ModuleInstances.Except(usedModules).ToList();
-            foreach (var m in modulesToRemove)
+            foreach (var instance in modulesToRemove)
             {
-                var instance = m;
                 if (instance.ShouldRemoveWhenDisconnected())
                 {
                     this.RemoveModule(instance);
@@ -503,9 +494,9 @@ namespace rage.AMPCompiler
         void RemoveModule(ModuleInstance module)
         {
             //disconnect any inputs
-            foreach (var m in module.Inputs)
+            foreach (var input in module.Inputs)
             {
-                m.Disconnect();
+                input.Disconnect();
             }
 
             ModuleInstances.Remove(module);
@@ -530,30 +521,26 @@ namespace rage.AMPCompiler
         {
             // Outputs without an assigned buffer are left out, so the output count written can be
             // lower than AudioOutputs.Count.
-            var returnElement = new XElement("Outputs", AudioOutputs.Where(o => o.Inputs[0].Buffer != null).Select(o => new XElement("Instance", new XElement("BufferId", o.Inputs[0].Buffer.BufferId))));
-            return returnElement;
+            return new XElement("Outputs", AudioOutputs.Where(o => o.Inputs[0].Buffer != null).Select(o => new XElement("Instance", new XElement("BufferId", o.Inputs[0].Buffer.BufferId))));
         }
 
         private XElement SerializeConstants()
         {
             // Constants with index 0 or 1 are not written out, so the reader must supply those two
             // itself; the order written is the allocator's enumeration order.
-            var returnElement = new XElement("Constants", this.RuntimeContext.ConstantAllocator.Constants.Where(c => c.Index > 1).Select(c => new XElement("Instance", new XElement("Value", c.Value))));
-            return returnElement;
+            return new XElement("Constants", this.RuntimeContext.ConstantAllocator.Constants.Where(c => c.Index > 1).Select(c => new XElement("Instance", new XElement("Value", c.Value))));
         }
 
         private XElement SerializeVariables()
         {
-            var returnElement = new XElement("InputVariables", this.RuntimeContext.InputVariables.Variables.Select(o => new XElement("Instance", new XElement("Name", o.Name), new XElement("InitialValue", o.InitialValue))));
-            return returnElement;
+            return new XElement("InputVariables", this.RuntimeContext.InputVariables.Variables.Select(o => new XElement("Instance", new XElement("Name", o.Name), new XElement("InitialValue", o.InitialValue))));
         }
 
         private XElement SerializeProcess()
         {
             // Written in list order, which after ComputeProcessingStages is ascending stage order;
             // this is the runtime execution order.
-            var returnElement = new XElement("Operations", this.ModuleInstances.Where(m => m.ShouldSerialize).Select(m => new XElement("Instance", m.Serialize())));
-            return returnElement; 
+            return new XElement("Operations", this.ModuleInstances.Where(m => m.ShouldSerialize).Select(m => new XElement("Instance", m.Serialize())));
         }
         #endregion
     }
