@@ -343,7 +343,7 @@ namespace mc
             log.WriteFormatted("Current Directory = {0}", workingDirectory);
         }
 
-        static bool CompileMetaDataFiles(ILog log, IMetaDataCompiler metaDataCompiler, audProjectSettings projectSettings, audMetadataType metaDataType, string workingDirectory, string workingPath, CompilationMode compilationMode, uint chanageListNumber, rage.Enums.EnumRuntimeMode runtimeMode)
+        static bool CompileMetaDataFiles(ILog log, IMetaDataCompiler metaDataCompiler, audProjectSettings projectSettings, audMetadataType metaDataType, string workingDirectory, string workingPath, CompilationMode compilationMode, uint changeListNumber, rage.Enums.EnumRuntimeMode runtimeMode)
         {
             // Type names are compared case-insensitively against TypeNotUpper.
             IEnumerable<audMetadataFile> files = projectSettings.GetMetadataSettings().Where(x => String.Compare(x.Type, metaDataType.TypeNotUpper, true) == 0);
@@ -378,7 +378,7 @@ namespace mc
                         // The first failing file stops the loop and leaves the remaining files of
                         // this type uncompiled. The using block still disposes the writer, so the
                         // stream created by File.Create is closed.
-                        if (!metaDataCompiler.Compile(documents, writer, f, chanageListNumber, runtimeMode, outputNameTableFilePath, false))
+                        if (!metaDataCompiler.Compile(documents, writer, f, changeListNumber, runtimeMode, outputNameTableFilePath, false))
                         {
                             return false;
                         }
@@ -415,7 +415,7 @@ namespace mc
                     // In transform mode no binary writer or name table path is passed. Output goes
                     // to each document's TransformedXmlPath, so those paths must be set before
                     // this call.
-                    if (!metaDataCompiler.Compile(documents, null, f, chanageListNumber, runtimeMode, null, false))
+                    if (!metaDataCompiler.Compile(documents, null, f, changeListNumber, runtimeMode, null, false))
                     {
                         return false;
                     }
