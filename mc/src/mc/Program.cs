@@ -102,10 +102,10 @@ namespace mc
                                     string[] jitPaths = projectSettings.MetadataCompilerJitPaths;
                                     if(jitPaths != null)
                                     {
-                                        int numFunctionJitAssemblies = jitPaths.Length;
-                                        ms_jitPaths = new string[numFunctionJitAssemblies];
+                                        int numJitPaths = jitPaths.Length;
+                                        ms_jitPaths = new string[numJitPaths];
 
-                                        for (int i = 0; i < numFunctionJitAssemblies; ++i)
+                                        for (int i = 0; i < numJitPaths; ++i)
                                         {
                                             // Paths are joined by plain concatenation, so
                                             // WorkingPath must already end with a separator.
