@@ -154,7 +154,7 @@ namespace rage.CodeGeneration
 
                 if (field.MaxOccurs > 1)
                 {
-                    writer.WriteLine("{0} num{1};", field.MaxOccurs > 255 ? "rage::u32" : "rage::u8", field.Name);
+                    writer.WriteLine("{0} num{1};", field.MaxOccurs > byte.MaxValue ? "rage::u32" : "rage::u8", field.Name);
                     writer.WriteLine("{0} {1}[{2}];", cppType, field.Name, field.MaxOccurs);
                 }
                 else

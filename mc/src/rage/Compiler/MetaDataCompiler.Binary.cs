@@ -100,7 +100,7 @@ namespace rage.Compiler
                         items = parent.Elements(field.Name).ToList();
                     }
 
-                    if (field.MaxOccurs > 255)
+                    if (field.MaxOccurs > byte.MaxValue)
                         writer.Write((uint)items.Count);
                     else
                         writer.Write((byte)items.Count);
