@@ -39,7 +39,7 @@ namespace rage.Compiler
             uint dataOffset = writer.Tell();
             foreach (XElement obj in objects)
             {
-                string objectName = (string)obj.Attribute("name");
+                string objectName = (string)obj.Attribute(NAME_ATTRIBUTE);
                 TypeDefinition typeDefinition = m_typeDefinitions.FindTypeDefinition(obj.Name.LocalName);
                 if (typeDefinition == null)
                 {
@@ -77,7 +77,7 @@ namespace rage.Compiler
             {
                 foreach (XElement obj in objects)
                 {
-                    WriteNullTerminated(nameTableWriter, (string)obj.Attribute("name"));
+                    WriteNullTerminated(nameTableWriter, (string)obj.Attribute(NAME_ATTRIBUTE));
                 }
             }
         }
