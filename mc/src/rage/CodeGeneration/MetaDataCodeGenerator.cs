@@ -104,7 +104,7 @@ namespace rage.CodeGeneration
             foreach (FieldDefinition field in typeDefinition.Fields.Where(f => !f.IsComposite && f.MaxOccurs == 1))
             {
                 ISerializer serializer = ms_cppTypes.ContainsKey(field.Type) ? null : m_reflector.FindSerializer(field.Type);
-                string initializer = serializer == null ? DefaultInitializer(field) : serializer.WriteConstuctorInitializerListEntry(writer, field.Default);
+                string initializer = serializer == null ? DefaultInitializer(field) : serializer.WriteConstructorInitializerListEntry(writer, field.Default);
                 if (initializer != null)
                 {
                     initializers.Add(initializer);

@@ -15,7 +15,7 @@ namespace rage.Serialization
     {
         uint Alignment { get; }
         bool Serialize(ILog log, IWriter output, XElement element, ICommonFieldDefinition fieldDefinition);
-        string WriteConstuctorInitializerListEntry(TextWriter writer, string value);
+        string WriteConstructorInitializerListEntry(TextWriter writer, string value);
         void WriteStructureEntry(TextWriter writer);
         void WriteFunctions(IndentedTextWriter writer, ICommonFieldDefinition fieldDefinition);
     }

@@ -990,7 +990,7 @@ namespace rage.AMPCompiler
 
         #region Serializer Interface
 
-        public string WriteConstuctorInitializerListEntry(System.IO.TextWriter writer, string value)
+        public string WriteConstructorInitializerListEntry(System.IO.TextWriter writer, string value)
         {
             return null;
         }
